@@ -20,7 +20,7 @@ namespace PixelBaseballDerby.Gameplay
             // The bat's pivot angle at contact, from the timing error.
             float gamma = batSpeed / settings.PivotRadius * timingError / settings.TimingForgiveness;
             if (Mathf.Abs(gamma) > settings.MaxContactAngle)
-                return ContactResult.Missed(timingError > 0f ? MissReason.SwungLate : MissReason.SwungEarly, timingMs);
+                return ContactResult.Missed(timingError > 0f ? MissReason.TooEarly : MissReason.TooLate, timingMs);
 
             float gripDistance = ballPosition.x - settings.SweetSpotX;
             // Only the tip side is checked; a ball past the sweet spot beyond TipMargin misses.

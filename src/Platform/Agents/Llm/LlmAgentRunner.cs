@@ -457,7 +457,8 @@ namespace Platform.Agents.Llm
     {
         public const string DefaultModel = "gpt-6.1-sol";
 
-        const string Endpoint = "https://api.openai.com/v1/responses";  // POST
+        // OPENAI_BASE_URL points runs and tests at a stand-in server instead of the real service.
+        readonly string Endpoint = (Environment.GetEnvironmentVariable("OPENAI_BASE_URL") is string b && b.Length > 0 ? b.TrimEnd('/') : "https://api.openai.com") + "/v1/responses";  // POST
 
         readonly Dictionary<string, string> headers;
         string instructions, model, effort;
@@ -585,6 +586,149 @@ namespace Platform.Agents.Llm
                 images.AddFirst(new JObject { ["type"] = "input_text", ["text"] = "Image(s) returned by the tool call(s) above:" });
                 pendingInput.Add(new JObject { ["role"] = "user", ["content"] = images });
             }
+        }
+    }
+
+    /// <summary>Anthropic Messages API. The API keeps no state, so the whole conversation (each
+    /// assistant reply with its content blocks, and each batch of tool results) is sent every turn.</summary>
+    public sealed class AnthropicProvider : ILlmProvider
+    {
+        const string ApiVersion = "2023-06-01";
+
+        // ANTHROPIC_BASE_URL points runs and tests at a stand-in server instead of the real service.
+        readonly string endpoint = (Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") is string b && b.Length > 0 ? b.TrimEnd('/') : "https://api.anthropic.com") + "/v1/messages";  // POST
+
+        readonly Dictionary<string, string> headers;
+        string system, model, effort;
+        JArray tools, messages;
+
+        /// <summary>A provider that authenticates every request with the given API key.</summary>
+        public AnthropicProvider(string apiKey) { headers = new Dictionary<string, string> { ["x-api-key"] = apiKey, ["anthropic-version"] = ApiVersion }; }
+
+        /// <summary>The name the Agent tab gives this provider.</summary>
+        public string DisplayName => "Claude";
+
+        bool sendThinking = true;
+
+        /// <summary>Starts a new conversation: the goal is its first user message.</summary>
+        public void Begin(string instructions, string goal, IReadOnlyList<ToolSpec> toolSpecs, string model, string effort)
+        {
+            system = instructions;
+            this.model = model;
+            // The Agent tab's levels (low, medium, high, xhigh) are the API's own effort values.
+            this.effort = effort;
+            tools = new JArray(toolSpecs.Select(t => (object)new JObject
+            {
+                ["name"] = t.Name, ["description"] = t.Description, ["input_schema"] = t.Schema,
+            }));
+            messages = new JArray { new JObject { ["role"] = "user", ["content"] = goal } };
+            sendThinking = true;
+        }
+
+        /// <summary>Sends the conversation and reads the reply; null when the request was cancelled.</summary>
+        public async Task<LlmTurn> NextTurn(LlmHttp http)
+        {
+            JObject response;
+            try { response = await http.PostJson(endpoint, headers, BuildRequest()); }
+            catch (LlmApiException ex) when (ex.Status == 400 && sendThinking &&
+                (ex.Message.IndexOf("thinking", StringComparison.OrdinalIgnoreCase) >= 0 || ex.Message.IndexOf("effort", StringComparison.OrdinalIgnoreCase) >= 0))
+            {
+                // A model without adaptive thinking or effort: retry once without them, and never again.
+                sendThinking = false;
+                response = await http.PostJson(endpoint, headers, BuildRequest());
+            }
+            if (response == null) return null;
+
+            var turn = new LlmTurn();
+            var content = response["content"] as JArray ?? new JArray();
+            foreach (var block in content.OfType<JObject>())
+            {
+                switch ((string)block["type"])
+                {
+                    case "text":
+                        var text = ((string)block["text"])?.Trim();
+                        if (!string.IsNullOrEmpty(text)) turn.Texts.Add(text);
+                        break;
+                    case "tool_use":
+                        // A missing or non-object input becomes an empty object, so the tool
+                        // handler reports the problem instead of the turn failing.
+                        turn.ToolCalls.Add(new ToolCall((string)block["id"], (string)block["name"], block["input"] as JObject ?? new JObject()));
+                        break;
+                }
+            }
+            switch ((string)response["stop_reason"])
+            {
+                case "refusal":
+                    turn.Refused = true;
+                    var details = response["stop_details"] as JObject;
+                    turn.RefusalReason = (string)details?["explanation"] ?? (string)details?["category"];
+                    break;
+                case "max_tokens":
+                    turn.Truncated = true;
+                    break;
+            }
+
+            // The reply goes back whole, thinking blocks and their signatures included, because
+            // the API checks that the tool results answer the tool_use blocks of the turn before.
+            // An empty reply is left out: the API rejects an assistant message with no content.
+            if (content.Count > 0) messages.Add(new JObject { ["role"] = "assistant", ["content"] = content });
+            return turn;
+        }
+
+        JObject BuildRequest()
+        {
+            var request = new JObject
+            {
+                ["model"] = model,
+                ["max_tokens"] = 16000,
+                ["messages"] = messages,
+            };
+            // The API rejects an empty system prompt, so a blank one is left out.
+            if (!string.IsNullOrWhiteSpace(system)) request["system"] = system;
+            // Tools are omitted entirely when the list is empty, as in Ask.
+            if (tools.Count > 0) request["tools"] = tools;
+
+            // Adaptive thinking lets the model decide how much to think; effort sets how much it
+            // may spend. Once a model has rejected them, they are left out of every later request.
+            if (sendThinking)
+            {
+                request["thinking"] = new JObject { ["type"] = "adaptive" };
+                if (!string.IsNullOrEmpty(effort)) request["output_config"] = new JObject { ["effort"] = effort };
+            }
+            return request;
+        }
+
+        /// <summary>Answers the last reply's tool calls with their results, images included.</summary>
+        public void AddToolResults(IReadOnlyList<(ToolCall call, ToolResult result)> results)
+        {
+            // Every tool_use of the last reply is answered in one user message, as the API requires.
+            var blocks = new JArray();
+            foreach (var (call, result) in results)
+            {
+                var content = new JArray();
+                foreach (var item in result.Content)
+                {
+                    switch ((string)item["type"])
+                    {
+                        case "text":
+                            // The API rejects empty text blocks.
+                            if (!string.IsNullOrEmpty((string)item["text"]))
+                                content.Add(new JObject { ["type"] = "text", ["text"] = (string)item["text"] });
+                            break;
+                        case "image":
+                            content.Add(new JObject
+                            {
+                                ["type"] = "image",
+                                ["source"] = new JObject { ["type"] = "base64", ["media_type"] = (string)item["mimeType"], ["data"] = (string)item["data"] },
+                            });
+                            break;
+                    }
+                }
+                var block = new JObject { ["type"] = "tool_result", ["tool_use_id"] = call.Id, ["content"] = content };
+                if (result.IsError) block["is_error"] = true;
+                blocks.Add(block);
+            }
+            if (blocks.Count > 0) messages.Add(new JObject { ["role"] = "user", ["content"] = blocks });
         }
     }
 

@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Platform.World;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Ashgrid.Tests
+{
+    /// <summary>
+    /// Starts the world the way the runner does (EngineLoop.Boot over the project's assembly), each
+    /// time in a fresh data folder, and keeps the log so a test can check that nothing went wrong.
+    /// </summary>
+    public static class TestWorld
+    {
+        public static readonly List<string> Errors = new List<string>();
+        public static readonly List<string> Log = new List<string>();
+        static bool hooked;
+
+        /// <summary>A fresh data folder, then the world started from it.</summary>
+        public static string Start(string dataDir = null)
+        {
+            dataDir ??= Path.Combine(Path.GetTempPath(), "ashgrid-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataDir);
+            Environment.SetEnvironmentVariable("ASHGRID_DATA_DIR", dataDir);
+            if (!hooked)
+            {
+                hooked = true;
+                Debug.Output = line => Log.Add(line);
+                Application.logMessageReceived += (text, stack, type) =>
+                {
+                    if (type == LogType.Error || type == LogType.Exception) Errors.Add(text + "\n" + stack);
+                };
+            }
+            Errors.Clear();
+            Log.Clear();
+            EngineLoop.Boot(typeof(WorldEntity).Assembly);
+            return dataDir;
+        }
+
+        /// <summary>Runs frames until the condition holds; fails the test when it never does.</summary>
+        public static void RunUntil(Func<bool> condition, float maxSeconds, string what)
+        {
+            Assert.True(EngineLoop.RunUntil(condition, maxSeconds), $"timed out waiting for {what}\n" + string.Join("\n", Log));
+        }
+
+        public static void NoErrors() => Assert.True(Errors.Count == 0, string.Join("\n", Errors));
+
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+    }
+}
