@@ -110,13 +110,15 @@ namespace UnityEngine
             InputState.BeginFrame();
             Physics.Step(Time.deltaTime);
 
-            foreach (var b in Scripts())
+            // Scripts added during this frame's Update get their Start and first Update next frame.
+            var scripts = Scripts();
+            foreach (var b in scripts)
             {
                 if (b.destroyed || b.started || !b.isActiveAndEnabled) continue;
                 b.started = true;
                 Messages.Send(b, "Start");
             }
-            foreach (var b in Scripts())
+            foreach (var b in scripts)
                 if (b.started && b.isActiveAndEnabled) Messages.Send(b, "Update");
 
             var due = nextFrame.ToList();
@@ -124,8 +126,7 @@ namespace UnityEngine
             foreach (var a in due) Run(a);
             foreach (var b in live.OfType<MonoBehaviour>().ToList())
                 foreach (var co in b.coroutines.ToList())
-                    if (!co.resumedThisFrame) StepCoroutine(co);
-                    else co.resumedThisFrame = false;
+                    if (co.lastStepFrame != Time.frameCount) StepCoroutine(co);
             context.Pump();
 
             foreach (var b in Scripts())
@@ -156,7 +157,7 @@ namespace UnityEngine
         /// <summary>Runs a coroutine to its next yield; a yielded IEnumerator runs as a nested coroutine.</summary>
         internal static void StepCoroutine(Coroutine co)
         {
-            co.resumedThisFrame = true;
+            co.lastStepFrame = Time.frameCount;
             while (!co.finished)
             {
                 var owner = co.owner;

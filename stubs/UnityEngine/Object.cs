@@ -250,7 +250,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;
         internal bool finished;
-        internal bool resumedThisFrame;
+        internal int lastStepFrame = -1;
         internal Coroutine waitingOn;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
     }

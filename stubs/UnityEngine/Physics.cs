@@ -1,16 +1,325 @@
-// Plain stand-in for the Unity engine's physics, written from the project's callers; not Unity's code.
+// Plain stand-in for the Unity engine (physics part): casts, the physics step, triggers and primitives.
+// Written from the project's callers (Interactor, AgentSenses, ProgramPortal, HumanoidBody,
+// HockeyFigure), not Unity's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public static partial class Physics
+    /// <summary>Whether a query sees triggers: UseGlobal follows Physics.queriesHitTriggers.</summary>
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    /// <summary>What a cast found.</summary>
+    public struct RaycastHit
     {
-        /// <summary>One physics step: bodies, character controllers and triggers.</summary>
-        internal static void Step(float dt) { }
+        Collider m_Collider;
+
+        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        {
+            m_Collider = collider;
+            this.point = point;
+            this.normal = normal;
+            this.distance = distance;
+        }
+
+        public Collider collider => m_Collider;
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Transform transform => m_Collider != null ? m_Collider.transform : null;
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
+    /// <summary>
+    /// Casts against the enabled colliders of active objects, and the step that moves bodies and
+    /// reports triggers (run by EngineLoop.Frame before Update).
+    /// </summary>
+    public static partial class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        /// <summary>Whether casts with QueryTriggerInteraction.UseGlobal see triggers; true, as the engine's default.</summary>
+        public static bool queriesHitTriggers { get; set; } = true;
+
+        static readonly List<Collider> colliders = new List<Collider>();
+        static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+        static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
+        static HashSet<(Collider trigger, Collider other)> touching = new HashSet<(Collider, Collider)>();
+
+        internal static void Register(Collider c) => colliders.Add(c);
+        internal static void Unregister(Collider c) => colliders.Remove(c);
+        internal static void Register(Rigidbody b) => bodies.Add(b);
+        internal static void Unregister(Rigidbody b) => bodies.Remove(b);
+
+        /// <summary>The colliders taking part in physics now.</summary>
+        internal static List<Collider> LiveColliders() => colliders.Where(c => c.Live).ToList();
+
+        // ---------------------------------------------------------------- casts
+
+        static bool SeesTriggers(QueryTriggerInteraction q) =>
+            q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+        {
+            var triggers = SeesTriggers(q);
+            foreach (var c in colliders.ToList())
+                if (c.Live && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
+                    yield return c;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            if (direction.sqrMagnitude < 1e-12f) return false;
+            var dir = direction.normalized;
+            var found = false;
+            var best = float.PositiveInfinity;
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            {
+                if (!c.WorldShape().Raycast(origin, dir, Math.Min(maxDistance, best), out var t, out var n)) continue;
+                if (found && t >= best) continue;
+                best = t;
+                found = true;
+                hitInfo = new RaycastHit(c, origin + dir * t, n, t);
+            }
+            return found;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
+                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity,
+                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        /// <summary>Every collider the ray meets, in no particular order, as the engine returns them.</summary>
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity,
+                                              int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var result = new List<RaycastHit>();
+            if (ray.direction.sqrMagnitude < 1e-12f) return result.ToArray();
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+                if (c.WorldShape().Raycast(ray.origin, ray.direction, maxDistance, out var t, out var n))
+                    result.Add(new RaycastHit(c, ray.GetPoint(t), n, t));
+            return result.ToArray();
+        }
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
+                                              int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
+
+        /// <summary>
+        /// A sphere swept along the ray: the nearest collider it touches. Colliders the sphere already
+        /// overlaps at the start are not reported, as in the engine.
+        /// </summary>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+                                      int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            if (direction.sqrMagnitude < 1e-12f) return false;
+            var dir = direction.normalized;
+            var found = false;
+            var best = float.PositiveInfinity;
+            var region = new Bounds(origin, Vector3.zero);
+            if (!float.IsInfinity(maxDistance)) region.Encapsulate(origin + dir * maxDistance);
+            region.Expand(2f * radius + 0.01f);
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            {
+                var shape = c.WorldShape();
+                if (!float.IsInfinity(maxDistance) && !shape.Aabb().Intersects(region)) continue;
+                if (!shape.SphereCast(origin, dir, radius, Math.Min(maxDistance, best), out var t, out var p, out var n)) continue;
+                if (found && t >= best) continue;
+                best = t;
+                found = true;
+                hitInfo = new RaycastHit(c, p, n, t);
+            }
+            return found;
+        }
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
+                                      int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity,
+                                      int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        /// <summary>Every collider touching or inside the sphere.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
+                                               QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().Distance(position) <= radius).ToArray();
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+                                       QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Candidates(layerMask, queryTriggerInteraction).Any(c => c.WorldShape().Distance(position) <= radius);
+
+        /// <summary>Makes the two colliders pass through each other (or collide again).</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (collider1 == null || collider2 == null) return;
+            if (ignore) { ignoredPairs.Add((collider1, collider2)); ignoredPairs.Add((collider2, collider1)); }
+            else { ignoredPairs.Remove((collider1, collider2)); ignoredPairs.Remove((collider2, collider1)); }
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
+            ignoredPairs.Count > 0 && ignoredPairs.Contains((collider1, collider2));
+
+        /// <summary>Transforms are read directly by every query here, so there is nothing to sync.</summary>
+        public static void SyncTransforms() { }
+
+        /// <summary>
+        /// The solid (non-trigger) colliders whose boxes meet the region, with their shapes, except
+        /// those the filter refuses and those of bodies that do not detect collisions.
+        /// </summary>
+        internal static List<(Collider collider, Shape shape)> Obstacles(Bounds region, Func<Collider, bool> keep)
+        {
+            var result = new List<(Collider, Shape)>();
+            foreach (var c in colliders)
+            {
+                if (!c.Live || c.isTrigger || !keep(c)) continue;
+                if (c is CharacterController cc && !cc.detectCollisions) continue;
+                var body = c.attachedRigidbody;
+                if (body != null && !body.detectCollisions) continue;
+                var shape = c.WorldShape();
+                if (shape.Aabb().Intersects(region)) result.Add((c, shape));
+            }
+            return result;
+        }
+
+        // ---------------------------------------------------------------- the step
+
+        /// <summary>One physics step: bodies move, then triggers report. Character controllers move in their own Move calls.</summary>
+        internal static void Step(float dt)
+        {
+            if (dt > 0f)
+                foreach (var body in bodies.ToList())
+                    if (!body.destroyed && body.gameObject.activeInHierarchy) body.Simulate(dt);
+
+            StepTriggers();
+        }
+
+        /// <summary>
+        /// OnTriggerEnter when a character controller or a body's collider starts to overlap a trigger,
+        /// OnTriggerStay each step while it does, OnTriggerExit when it stops; sent to both sides.
+        /// </summary>
+        static void StepTriggers()
+        {
+            var live = LiveColliders();
+            var triggers = live.Where(c => c.isTrigger).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            if (triggers.Count > 0)
+            {
+                var movers = live.Where(c => !c.isTrigger && (c is CharacterController cc ? cc.detectCollisions
+                    : c.attachedRigidbody is Rigidbody rb && rb.detectCollisions)).ToList();
+                foreach (var trigger in triggers)
+                {
+                    var shape = trigger.WorldShape();
+                    var box = shape.Aabb();
+                    var triggerBody = trigger.attachedRigidbody;
+                    foreach (var other in movers)
+                    {
+                        // A body's own triggers, and triggers inside a character, do not see it.
+                        if (triggerBody != null && triggerBody == other.attachedRigidbody) continue;
+                        if (other is CharacterController && trigger.transform.IsChildOf(other.transform)) continue;
+                        if (GetIgnoreCollision(trigger, other)) continue;
+                        var b = other.bounds;
+                        if (!box.Intersects(b)) continue;
+                        if (!shape.BoxPenetration(b.center, b.extents, out _, out _)) continue;
+                        now.Add((trigger, other));
+                    }
+                }
+            }
+
+            var before = touching;
+            touching = now;
+            foreach (var pair in now)
+                SendTrigger(pair.Item1, pair.Item2, before.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
+            foreach (var pair in before)
+                if (!now.Contains(pair) && pair.Item1.Live && pair.Item2.Live)
+                    SendTrigger(pair.Item1, pair.Item2, "OnTriggerExit");
+        }
+
+        static void SendTrigger(Collider trigger, Collider other, string message)
+        {
+            if (!trigger.Live || !other.Live) return;
+            SendTo(trigger.gameObject, message, other);
+            var triggerBody = trigger.attachedRigidbody;
+            if (triggerBody != null && triggerBody.gameObject != trigger.gameObject) SendTo(triggerBody.gameObject, message, other);
+            SendTo(other.gameObject, message, trigger);
+            var otherBody = other.attachedRigidbody;
+            if (otherBody != null && otherBody.gameObject != other.gameObject) SendTo(otherBody.gameObject, message, trigger);
+        }
+
+        /// <summary>To every script on the object that declares the message, enabled or not, as the engine does.</summary>
+        static void SendTo(GameObject target, string message, Collider arg)
+        {
+            if (target == null) return;
+            foreach (var m in target.components.OfType<MonoBehaviour>().ToList())
+                if (!m.destroyed && Messages.Has(m, message, 1)) Messages.Send(m, message, arg);
+        }
+    }
+
+    /// <summary>GameObject.CreatePrimitive: a drawn shape with the matching collider, sized as the engine's.</summary>
     internal static class Primitives
     {
-        public static GameObject Create(PrimitiveType type) => new GameObject(type.ToString());
+        public static GameObject Create(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            var bounds = type switch
+            {
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f)),
+                PrimitiveType.Plane => new Bounds(Vector3.zero, new Vector3(10f, 0f, 10f)),
+                PrimitiveType.Quad => new Bounds(Vector3.zero, new Vector3(1f, 1f, 0f)),
+                _ => new Bounds(Vector3.zero, Vector3.one),
+            };
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = bounds };
+            go.AddComponent<MeshRenderer>().localBounds = bounds;
+            switch (type)
+            {
+                case PrimitiveType.Cube:
+                    var box = go.AddComponent<BoxCollider>();
+                    box.center = Vector3.zero;
+                    box.size = Vector3.one;
+                    break;
+                case PrimitiveType.Sphere:
+                    var sphere = go.AddComponent<SphereCollider>();
+                    sphere.center = Vector3.zero;
+                    sphere.radius = 0.5f;
+                    break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder:
+                    var capsule = go.AddComponent<CapsuleCollider>();
+                    capsule.center = Vector3.zero;
+                    capsule.radius = 0.5f;
+                    capsule.height = 2f;
+                    capsule.direction = 1;
+                    break;
+                case PrimitiveType.Plane:
+                    // A thin slab whose top is the plane, so what stands on it stands at its height.
+                    var slab = go.AddComponent<BoxCollider>();
+                    slab.center = new Vector3(0f, -0.05f, 0f);
+                    slab.size = new Vector3(10f, 0.1f, 10f);
+                    break;
+                case PrimitiveType.Quad:
+                    go.AddComponent<MeshCollider>();
+                    break;
+            }
+            return go;
+        }
     }
 }

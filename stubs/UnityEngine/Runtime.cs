@@ -57,6 +57,9 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", "");
         public static void LogException(Exception exception) =>
             Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message, Object context) => LogError(message);
         public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
 
         static void Write(LogType type, string text, string stack)
@@ -166,5 +169,14 @@ namespace UnityEngine
     {
         public static T Load<T>(string path) where T : Object => null;
         public static Object Load(string path) => null;
+
+        /// <summary>MoonSharp looks its scripts up through this when it finds the engine; there are none.</summary>
+        public static Object[] LoadAll(string path, Type systemTypeInstance) => new Object[0];
+    }
+
+    /// <summary>A text asset, as MoonSharp's script loader reads one by reflection.</summary>
+    public class TextAsset : Object
+    {
+        public string text => "";
     }
 }

@@ -107,7 +107,7 @@ namespace Platform.Agents
             nextRunAt = Time.time + Config.startDelay;
         }
 
-        public void SetMode(Mode mode, bool runNow)
+        public void SetMode(Mode mode, bool start)
         {
             // Stops any running brain and clears a finished state, so switching mode always begins
             // a fresh run.
@@ -116,10 +116,10 @@ namespace Platform.Agents
             StopBrains();
             finishedReason = null;
             status = mode == Mode.Off ? "off" : "waiting";
-            // With runNow false the next run waits the start delay; with true, Update would also
+            // With start false the next run waits the start delay; with true, Update would also
             // start it this frame if the immediate start is skipped while paused.
-            nextRunAt = runNow ? Time.time : Time.time + Config.startDelay;
-            if (runNow && !IsPaused) StartBrain();
+            nextRunAt = start ? Time.time : Time.time + Config.startDelay;
+            if (start && !IsPaused) StartBrain();
         }
 
         public void Pause(string reason)
