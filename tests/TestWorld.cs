@@ -19,11 +19,15 @@ namespace Ashgrid.Tests
         public static readonly List<string> Log = new List<string>();
         static bool hooked;
 
-        /// <summary>A fresh data folder, then the world started from it.</summary>
-        public static string Start(string dataDir = null)
+        /// <summary>
+        /// A fresh data folder, then the world started from it. With the autopilot off (its saved
+        /// mode), the agent stands still until the test drives it.
+        /// </summary>
+        public static string Start(string dataDir = null, bool autopilotOff = false)
         {
             dataDir ??= Path.Combine(Path.GetTempPath(), "ashgrid-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataDir);
+            if (autopilotOff) File.WriteAllText(Path.Combine(dataDir, "autopilot.json"), "{\"mode\":0}");
             Environment.SetEnvironmentVariable("ASHGRID_DATA_DIR", dataDir);
             if (!hooked)
             {

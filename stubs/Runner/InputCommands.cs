@@ -1,4 +1,4 @@
-// Plain stand-in for the Unity player (part: the runner's input and screen commands), written from the
+// Plain stand-in for the Unity engine (part: the runner's input and screen commands), written from the
 // project's callers, not Unity's code. Each command queues input through EngineInput and runs the frames it
 // takes; `screen` prints what the last frame drew (EngineScreen).
 using System;

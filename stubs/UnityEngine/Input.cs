@@ -102,7 +102,6 @@ namespace UnityEngine
         public static Key[] ParseKeys(string names)
         {
             names = (names ?? "").Trim();
-            if (names == "+") return new[] { Key.Equals };
             return names.Split('+').Select(n => n.Length == 0 ? throw new ArgumentException($"bad key '{names}'") : ParseKey(n)).ToArray();
         }
 

@@ -2,6 +2,7 @@
 // callers, not Unity's code. The devices hold the state InputState.BeginFrame applies from EngineInput.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem.Controls
@@ -215,7 +216,7 @@ namespace UnityEngine.InputSystem
 
         Keyboard() : base("Keyboard")
         {
-            keys = new KeyControl[Enum.GetValues(typeof(Key)).Length + 1];
+            keys = new KeyControl[(int)Enum.GetValues(typeof(Key)).Cast<Key>().Max() + 1];
             foreach (var k in Table) keys[(int)k.key] = Add(new KeyControl(this, k.name, k.key));
             shiftKey = Add(new ButtonControl(this, "shift"));
             ctrlKey = Add(new ButtonControl(this, "ctrl"));
