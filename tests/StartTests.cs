@@ -11,29 +11,18 @@ namespace Ashgrid.Tests
 {
     public class StartTests
     {
-        /// <summary>Calls a tool the way the brains do, running frames until its answer is in.</summary>
-        public static ToolResult Call(string tool, object args = null, float maxSeconds = 130f)
-        {
-            var t = AgentTools.Create().First(x => x.Name == tool);
-            var task = t.Handler(args == null ? new JObject() : JObject.FromObject(args));
-            TestWorld.RunUntil(() => task.IsCompleted, maxSeconds, tool);
-            return task.Result;
-        }
-
-        static bool Said(string words) => WorldEvents.Since(0, 256).Any(e => e.Text == $"said: \"{words}\"");
-
         [Fact]
         public void ObserveListsThePlacesAroundAndDescribeFindsTheDerbyThroughItsDoor()
         {
             TestWorld.Start();
             EngineLoop.Frame();
-            var near = (JArray)JObject.Parse(Call("observe").FirstText)["perceived"];
+            var near = (JArray)JObject.Parse(TestWorld.Call("observe").FirstText)["perceived"];
             var lamp = near.First(e => (string)e["id"] == "lamp-1");
             Assert.InRange((float)lamp["distance_m"], 5f, 12f);
             Assert.Contains("interact (Turn off)", lamp["can"].Values<string>());
             Assert.Contains(near, e => (string)e["id"] == "pixel-baseball-derby-entrance"
                 && e["can"].Values<string>().Any(c => c.StartsWith("enter")));
-            var derby = JObject.Parse(Call("describe", new { entity = "pixel-baseball-derby" }).FirstText);
+            var derby = JObject.Parse(TestWorld.Call("describe", new { entity = "pixel-baseball-derby" }).FirstText);
             Assert.Equal("pixel-baseball-derby", (string)derby["program"]["id"]);
             Assert.Contains("home runs", (string)derby["program"]["objective"]);
             TestWorld.NoErrors();
@@ -44,10 +33,10 @@ namespace Ashgrid.Tests
         {
             TestWorld.Start();
             EngineLoop.RunFor(1.5f);
-            Assert.False(Said("Starting my rounds."));
-            TestWorld.RunUntil(() => Said("Starting my rounds."), 2f, "the Explore script to start");
+            Assert.False(TestWorld.Said("Starting my rounds."));
+            TestWorld.RunUntil(() => TestWorld.Said("Starting my rounds."), 2f, "the Explore script to start");
             WorldEntity.TryGet("lamp-1", out var lamp);
-            TestWorld.RunUntil(() => Said("Lamp 1."), 60f, "the agent to reach lamp 1");
+            TestWorld.RunUntil(() => TestWorld.Said("Lamp 1."), 60f, "the agent to reach lamp 1");
             Assert.Equal("Turn on", lamp.GetComponent<ToggleLight>().Prompt);
             TestWorld.RunUntil(() => TestWorld.Find<AgentActions>().CurrentAction.StartsWith("move_to"), 10f, "the next walk");
             TestWorld.NoErrors();

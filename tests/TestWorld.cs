@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Platform.Agents.Mcp;
 using Platform.World;
 using UnityEngine;
 using Xunit;
@@ -51,6 +54,18 @@ namespace Ashgrid.Tests
         }
 
         public static void NoErrors() => Assert.True(Errors.Count == 0, string.Join("\n", Errors));
+
+        /// <summary>Calls a tool the way the brains do, running frames until its answer is in.</summary>
+        public static ToolResult Call(string tool, object args = null, float maxSeconds = 130f)
+        {
+            var t = AgentTools.Create().First(x => x.Name == tool);
+            var task = t.Handler(args == null ? new JObject() : JObject.FromObject(args));
+            RunUntil(() => task.IsCompleted, maxSeconds, tool);
+            return task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>Whether anyone said these words, as a world event.</summary>
+        public static bool Said(string words) => WorldEvents.Since(0, 256).Any(e => e.Text == $"said: \"{words}\"");
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
     }
