@@ -45,6 +45,7 @@ namespace Runner
                     Console.WriteLine($"{name}: {e.Message}");
                 }
             }
+            EngineLoop.Quit();
             Console.WriteLine($"[{Time.time,8:0.00}] quit");
             return 0;
         }

@@ -14,9 +14,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
         public bool hit { get; set; }
     }
 
@@ -28,19 +26,6 @@ namespace UnityEngine.AI
         /// <summary>A copy of the corners, start first.</summary>
         public Vector3[] corners => (Vector3[])cornerList.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public void ClearCorners()
-        {
-            cornerList = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            var n = Math.Min(results.Length, cornerList.Length);
-            Array.Copy(cornerList, results, n);
-            return n;
-        }
 
         internal void Set(Vector3[] points, NavMeshPathStatus pathStatus)
         {
@@ -66,7 +51,7 @@ namespace UnityEngine.AI
         {
             hit = default;
             if (!Scenery.Now().Sample(sourcePosition, maxDistance, out var p)) return false;
-            hit = new NavMeshHit { position = p, normal = Vector3.up, distance = Vector3.Distance(p, sourcePosition), mask = 1, hit = true };
+            hit = new NavMeshHit { position = p, distance = Vector3.Distance(p, sourcePosition), hit = true };
             return true;
         }
 

@@ -59,6 +59,19 @@ namespace UnityEngine
                 }
         }
 
+        /// <summary>
+        /// Ends the running world as the engine does when the player quits: every object is destroyed (OnDisable,
+        /// OnDestroy), then PlayerPrefs are written to disk. Call it before pointing the setting at another data folder.
+        /// </summary>
+        public static void Quit()
+        {
+            if (!Booted) return;
+            EnterMainThread();
+            foreach (var o in live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) o.DestroyNow();
+            PlayerPrefs.Save();
+            Booted = false;
+        }
+
         /// <summary>Makes the calling thread the main thread, with the engine's SynchronizationContext.</summary>
         public static void EnterMainThread()
         {

@@ -52,13 +52,15 @@ namespace UnityEngine
 
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly List<Rigidbody> bodies = new List<Rigidbody>();
-        static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
         static HashSet<(Collider trigger, Collider other)> touching = new HashSet<(Collider, Collider)>();
 
         internal static void Register(Collider c) => colliders.Add(c);
-        internal static void Unregister(Collider c) => colliders.Remove(c);
+
+        // Removed by reference: a destroyed object compares equal to every other destroyed one.
+        internal static void Unregister(Collider c) => colliders.RemoveAll(x => ReferenceEquals(x, c));
+
         internal static void Register(Rigidbody b) => bodies.Add(b);
-        internal static void Unregister(Rigidbody b) => bodies.Remove(b);
+        internal static void Unregister(Rigidbody b) => bodies.RemoveAll(x => ReferenceEquals(x, b));
 
         /// <summary>The colliders taking part in physics now.</summary>
         internal static List<Collider> LiveColliders() => colliders.Where(c => c.Live).ToList();
@@ -107,22 +109,6 @@ namespace UnityEngine
                                    int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        /// <summary>Every collider the ray meets, in no particular order, as the engine returns them.</summary>
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity,
-                                              int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var result = new List<RaycastHit>();
-            if (ray.direction.sqrMagnitude < 1e-12f) return result.ToArray();
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
-                if (c.WorldShape().Raycast(ray.origin, ray.direction, maxDistance, out var t, out var n))
-                    result.Add(new RaycastHit(c, ray.GetPoint(t), n, t));
-            return result.ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-                                              int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>
         /// A sphere swept along the ray: the nearest collider it touches. Colliders the sphere already
         /// overlaps at the start are not reported, as in the engine.
@@ -159,29 +145,6 @@ namespace UnityEngine
                                       int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        /// <summary>Every collider touching or inside the sphere.</summary>
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-                                               QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().Distance(position) <= radius).ToArray();
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-                                       QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Any(c => c.WorldShape().Distance(position) <= radius);
-
-        /// <summary>Makes the two colliders pass through each other (or collide again).</summary>
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (collider1 == null || collider2 == null) return;
-            if (ignore) { ignoredPairs.Add((collider1, collider2)); ignoredPairs.Add((collider2, collider1)); }
-            else { ignoredPairs.Remove((collider1, collider2)); ignoredPairs.Remove((collider2, collider1)); }
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-            ignoredPairs.Count > 0 && ignoredPairs.Contains((collider1, collider2));
-
-        /// <summary>Transforms are read directly by every query here, so there is nothing to sync.</summary>
-        public static void SyncTransforms() { }
-
         /// <summary>
         /// The solid (non-trigger) colliders whose boxes meet the region, with their shapes, except
         /// those the filter refuses and those of bodies that do not detect collisions.
@@ -191,12 +154,13 @@ namespace UnityEngine
             var result = new List<(Collider, Shape)>();
             foreach (var c in colliders)
             {
-                if (!c.Live || c.isTrigger || !keep(c)) continue;
+                if (!c.Live || c.isTrigger) continue;
                 if (c is CharacterController cc && !cc.detectCollisions) continue;
+                var shape = c.WorldShape();
+                if (!shape.Aabb().Intersects(region) || !keep(c)) continue;
                 var body = c.attachedRigidbody;
                 if (body != null && !body.detectCollisions) continue;
-                var shape = c.WorldShape();
-                if (shape.Aabb().Intersects(region)) result.Add((c, shape));
+                result.Add((c, shape));
             }
             return result;
         }
@@ -236,7 +200,6 @@ namespace UnityEngine
                         // A body's own triggers, and triggers inside a character, do not see it.
                         if (triggerBody != null && triggerBody == other.attachedRigidbody) continue;
                         if (other is CharacterController && trigger.transform.IsChildOf(other.transform)) continue;
-                        if (GetIgnoreCollision(trigger, other)) continue;
                         var b = other.bounds;
                         if (!box.Intersects(b)) continue;
                         if (!shape.BoxPenetration(b.center, b.extents, out _, out _)) continue;

@@ -1,29 +1,9 @@
 // Plain stand-in for the Unity engine (physics part): rigidbodies. Written from the project's callers
 // (CharacterMotor's push, Interactor's throw, the carried props), not Unity's code.
 using System;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezePosition = 14,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
     /// <summary>
     /// A body the physics step moves: gravity, forces, and coming to rest on what is under it. Its
     /// colliders count as one box (their world bounds) when it bumps into things. A kinematic body is
@@ -34,30 +14,15 @@ namespace UnityEngine
         float massValue = 1f;
         bool kinematic;
         Vector3 pendingAcceleration;
-        Vector3? pendingPosition;
-        Quaternion? pendingRotation;
-        bool resting;
 
         // Ground friction (a deceleration of this times gravity) so a pushed or thrown prop comes to rest.
         const float Friction = 0.6f;
 
         public float mass { get => massValue; set => massValue = Math.Max(value, 1e-7f); }
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float maxAngularVelocity { get; set; } = 7f;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
 
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
+        /// <summary>Off: the body's colliders neither block nor trigger anything (casts still see them).</summary>
+        public bool detectCollisions { get; set; } = true;
 
         /// <summary>Not moved by the simulation; becoming kinematic stops the body.</summary>
         public bool isKinematic
@@ -65,33 +30,20 @@ namespace UnityEngine
             get => kinematic;
             set
             {
-                if (value && !kinematic) { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; pendingAcceleration = Vector3.zero; }
+                if (value && !kinematic) { linearVelocity = Vector3.zero; pendingAcceleration = Vector3.zero; }
                 kinematic = value;
-                resting = false;
             }
         }
 
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set { linearVelocity = value; resting = false; } }
 
-        /// <summary>Radians per second about each world axis.</summary>
-        public Vector3 angularVelocity { get; set; }
+        /// <summary>The older name of linearVelocity.</summary>
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        /// <summary>The middle of the body's colliders (the object's position when it has none).</summary>
-        public Vector3 worldCenterOfMass => OwnBounds(out var b) ? b.center : transform.position;
-
-        /// <summary>Moved there at the next physics step, as the engine does.</summary>
-        public void MovePosition(Vector3 position) => pendingPosition = position;
-
-        public void MoveRotation(Quaternion rotation) => pendingRotation = rotation;
-
+        /// <summary>Velocity changes apply at once; forces and accelerations over the next step.</summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (kinematic) return;
-            resting = false;
             switch (mode)
             {
                 case ForceMode.VelocityChange: linearVelocity += force; break;
@@ -100,20 +52,6 @@ namespace UnityEngine
                 default: pendingAcceleration += force / massValue; break;
             }
         }
-
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (kinematic) return;
-            // No inertia tensor is kept: torque acts as on a unit body.
-            var dt = mode == ForceMode.Force || mode == ForceMode.Acceleration ? Time.fixedDeltaTime : 1f;
-            angularVelocity += mode == ForceMode.Force || mode == ForceMode.Impulse ? torque / massValue * dt : torque * dt;
-        }
-
-        public bool IsSleeping() => resting;
-        public void Sleep() { linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; resting = true; }
-        public void WakeUp() => resting = false;
 
         internal override void OnAdded()
         {
@@ -147,17 +85,11 @@ namespace UnityEngine
         /// <summary>One step: forces and gravity, then the move in small parts, each pushed out of what it meets.</summary>
         internal void Simulate(float dt)
         {
-            if (pendingPosition.HasValue) { transform.position = pendingPosition.Value; pendingPosition = null; }
-            if (pendingRotation.HasValue) { transform.rotation = pendingRotation.Value; pendingRotation = null; }
             if (kinematic) return;
 
             var v = linearVelocity + pendingAcceleration * dt;
             pendingAcceleration = Vector3.zero;
             if (useGravity) v += Physics.gravity * dt;
-            if (linearDamping > 0f) v *= 1f / (1f + linearDamping * dt);
-            if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-            if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-            if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
 
             var pos = transform.position;
             var grounded = false;
@@ -176,8 +108,7 @@ namespace UnityEngine
                 moved.center += travel;
                 region.Encapsulate(moved);
                 region.Expand(0.2f);
-                var own = GetComponentsInChildren<Collider>().Where(Owns).ToList();
-                var obstacles = Physics.Obstacles(region, c => !Owns(c) && !own.Any(o => Physics.GetIgnoreCollision(o, c)));
+                var obstacles = Physics.Obstacles(region, c => !Owns(c));
                 var smallest = Math.Max(Math.Min(half.x, Math.Min(half.y, half.z)), 0.01f);
                 var steps = Mathf.Clamp(Mathf.CeilToInt(travel.magnitude / smallest), 1, 100);
                 for (var i = 0; i < steps; i++)
@@ -208,20 +139,11 @@ namespace UnityEngine
                 var slowed = Math.Max(0f, speed - Friction * Physics.gravity.magnitude * dt);
                 flat = speed > 1e-6f ? flat * (slowed / speed) : Vector3.zero;
                 v = new Vector3(flat.x, v.y, flat.z);
-                angularVelocity *= 0.8f;
-                if (v.sqrMagnitude < 0.0025f) { v = Vector3.zero; angularVelocity = Vector3.zero; }
+                if (v.sqrMagnitude < 0.0025f) v = Vector3.zero;
             }
 
             transform.position = pos;
             linearVelocity = v;
-            resting = grounded && v == Vector3.zero;
-
-            var w = angularVelocity;
-            if (angularDamping > 0f) w *= 1f / (1f + angularDamping * dt);
-            if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
-            angularVelocity = w;
-            if (!freezeRotation && w.sqrMagnitude > 1e-8f)
-                transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * transform.rotation;
         }
     }
 }

@@ -27,17 +27,6 @@ namespace UnityEngine
         /// <summary>The collider's nearest point to the given one; a point inside is returned unchanged.</summary>
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        /// <summary>A ray against this collider alone, triggers and layers notwithstanding.</summary>
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Live || !WorldShape().Raycast(ray.origin, ray.direction, maxDistance, out var t, out var n)) return false;
-            hitInfo = new RaycastHit(this, ray.GetPoint(t), n, t);
-            return true;
-        }
-
         /// <summary>Enabled, not destroyed and on an active object: taking part in physics.</summary>
         internal bool Live => enabledFlag && !destroyed && owner != null && owner.activeInHierarchy;
 
@@ -170,7 +159,7 @@ namespace UnityEngine
     }
 
     [Flags]
-    public enum CollisionFlags { None = 0, Sides = 1, CollidedSides = 1, Above = 2, CollidedAbove = 2, Below = 4, CollidedBelow = 4 }
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     /// <summary>What a CharacterController's move touched; sent with OnControllerColliderHit.</summary>
     public class ControllerColliderHit
@@ -200,9 +189,7 @@ namespace UnityEngine
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public float minMoveDistance { get; set; } = 0.001f;
         public bool detectCollisions { get; set; } = true;
-        public bool enableOverlapRecovery { get; set; } = true;
 
         /// <summary>True when the last move's downward part was stopped by something underneath.</summary>
         public bool isGrounded { get; private set; }
@@ -258,7 +245,7 @@ namespace UnityEngine
             moved.center += motion;
             region.Encapsulate(moved);
             region.Expand(2f * (up + r + 0.1f));
-            var obstacles = Physics.Obstacles(region, c => !c.transform.IsChildOf(transform) && !Physics.GetIgnoreCollision(this, c));
+            var obstacles = Physics.Obstacles(region, c => !c.transform.IsChildOf(transform));
 
             var flags = CollisionFlags.None;
             var hits = new List<ControllerColliderHit>();

@@ -23,10 +23,17 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)real.Elapsed.TotalSeconds;
+        static float framedRealTime;
+
+        /// <summary>
+        /// Real time since the program started. Frames here may run faster than the wall clock, but in the engine
+        /// real time passes at least a frame's time (1/60 s) from one frame to the next, so each frame moves it on by that.
+        /// </summary>
+        public static float realtimeSinceStartup => Math.Max((float)real.Elapsed.TotalSeconds, framedRealTime);
 
         internal static void Advance(float dt)
         {
+            framedRealTime = Math.Max(framedRealTime + dt, (float)real.Elapsed.TotalSeconds);
             frameCount++;
             unscaledDeltaTime = dt;
             unscaledTime += dt;

@@ -157,7 +157,7 @@ namespace Platform.Agents
                 Refuse("move_to", done, "no such entity");
                 return;
             }
-            var portal = target.GetComponentInChildren<ProgramPortal>(true);
+            var portal = target.GetComponent<ProgramPortal>();
             var action = Begin(Named("move_to " + target.Id, sprint), done, true);
             if (action == null) return;
             action.IntoEntrance = portal != null;

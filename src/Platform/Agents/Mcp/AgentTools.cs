@@ -391,7 +391,7 @@ namespace Platform.Agents.Mcp
             WorldEntity target = null;
             // 'at' is optional: a null target throws unaimed. An id that is given but unknown
             // fails the call instead of falling back to an unaimed throw.
-            if (args["at"] != null && !TryEntity(args, "at", out target, out error))
+            if (args.Value<string>("at") != null && !TryEntity(args, "at", out target, out error))
                 return Task.FromResult<ToolResult>(error);
 
             return RunAction(agent, done => agent.Throw(target, done));
