@@ -28,6 +28,9 @@ namespace Ashgrid.Tests
         /// </summary>
         public static string Start(string dataDir = null, bool autopilotOff = false)
         {
+            // The world before quits first, as a program does, so what it saves on the way out
+            // (PlayerPrefs, the window's editors) goes to its own folder.
+            EngineLoop.Quit();
             dataDir ??= Path.Combine(Path.GetTempPath(), "ashgrid-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataDir);
             if (autopilotOff) File.WriteAllText(Path.Combine(dataDir, "autopilot.json"), "{\"mode\":0}");

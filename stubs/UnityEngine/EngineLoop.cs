@@ -42,6 +42,8 @@ namespace UnityEngine
             nextFrame.Clear();
             context.Clear();
             Time.Reset();
+            // Every start draws the same numbers, as a freshly started program here does.
+            Random.InitState(Random.DefaultSeed);
             InputState.Reset();
             PlayerPrefs.Reload();
             Booted = true;
