@@ -164,8 +164,5 @@ namespace ModelServer
             var comma = dataOrUrl.StartsWith("data:", StringComparison.Ordinal) ? dataOrUrl.IndexOf(',') : -1;
             return comma >= 0 ? dataOrUrl.Length - comma - 1 : dataOrUrl.Length;
         }
-
-        /// <summary>A rough token count (four characters a token), for the usage fields.</summary>
-        public static int Tokens(int chars) => Math.Max(1, chars / 4);
     }
 }

@@ -1,7 +1,7 @@
 // A plain stand-in for the language-model services, not a model: the console entry point.
 // Usage: dotnet run --project stubs/ModelServer -- PORT   (PORT 0 picks a free one; default 8790)
 using System;
-using System.Net.Sockets;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -20,7 +20,7 @@ namespace ModelServer
 
             var server = new StandInServer();
             try { server.Start(port); }
-            catch (SocketException ex)
+            catch (HttpListenerException ex)
             {
                 Console.Error.WriteLine("cannot listen on 127.0.0.1:" + port + ": " + ex.Message);
                 return 1;
