@@ -112,12 +112,15 @@ namespace Ashgrid.Tests
 
             Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "test");
             EngineLoop.RunFor(7f);
-            Assert.Equal(0, Ticks());
-            TestWorld.RunUntil(() => Ticks() == 1, 2f, "the retry after the error delay");
+            Assert.False(llm.IsActive);
+            // The restart itself is due at the delay; its answer comes whenever the server sends it.
+            TestWorld.RunUntil(() => llm.IsActive, 2f, "the retry after the error delay");
+            TestWorld.RunUntil(() => Ticks() == 1, 30f, "the retried run to act");
             TestWorld.RunUntil(() => llm.State == LlmAgentRunner.RunState.Finished, 30f, "the cycle to finish");
             EngineLoop.RunFor(11f);   // the LLM cycle delay set in autopilot.json, less a second
-            Assert.Equal(1, Ticks());
-            TestWorld.RunUntil(() => Ticks() == 2, 2f, "the next cycle after the LLM delay");
+            Assert.False(llm.IsActive);
+            TestWorld.RunUntil(() => llm.IsActive, 2f, "the next cycle after the LLM delay");
+            TestWorld.RunUntil(() => Ticks() == 2, 30f, "the next cycle to act");
             TestWorld.RunUntil(() => !llm.IsActive, 30f, "the cycle to finish");
 
             llm.Config.goal = "call done {\"reason\":\"goal met\"}\ncall say {\"text\":\"tick\"}";
