@@ -127,6 +127,7 @@ namespace UnityEngine
 
             // Scripts added during this frame's Update get their Start and first Update next frame.
             var scripts = Scripts();
+            // Reused for LateUpdate too: a script added since has not started, so it would be skipped there anyway.
             foreach (var b in scripts)
             {
                 if (b.destroyed || b.started || !b.isActiveAndEnabled) continue;
@@ -144,7 +145,7 @@ namespace UnityEngine
                     if (co.lastStepFrame != Time.frameCount) StepCoroutine(co);
             context.Pump();
 
-            foreach (var b in Scripts())
+            foreach (var b in scripts)
                 if (b.started && b.isActiveAndEnabled) Messages.Send(b, "LateUpdate");
 
             GUIFrame.Run(Scripts().Where(b => Messages.Has(b, "OnGUI")).ToList());
