@@ -327,8 +327,10 @@ namespace Ashgrid.Tests
             // Cancelled during the wait before a retry (the log line that announces it cancels here).
             cancelled = false;
             server.Reply(500, "{}");
+            var retried = http.PostJson(server.Url, Headers, new JObject());
+            TestWorld.RunUntil(() => server.Requests.Count == 3, 30f, "the request answered with a 500");
             var started = Time.realtimeSinceStartup;
-            Assert.Null(Await(http.PostJson(server.Url, Headers, new JObject()), "the cancelled retry"));
+            Assert.Null(Await(retried, "the cancelled retry"));
             Assert.True(Time.realtimeSinceStartup - started < 1f, "waited out the backoff");
             Assert.Equal(3, server.Requests.Count);
             TestWorld.NoErrors();

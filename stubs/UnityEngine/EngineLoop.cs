@@ -20,6 +20,8 @@ namespace UnityEngine
         static readonly MainLoopContext context = new MainLoopContext();
         static readonly List<Action> nextFrame = new List<Action>();
         static int mainThreadId = -1;
+        static readonly System.Diagnostics.Stopwatch wall = System.Diagnostics.Stopwatch.StartNew();
+        static double lastFrameAt;
 
         internal static IEnumerable<Object> LiveObjects => live.Where(o => !o.destroyed).ToList();
         internal static void Register(Object o) => live.Add(o);
@@ -121,6 +123,14 @@ namespace UnityEngine
         {
             if (!OnMainThread) EnterMainThread();
             SynchronizationContext.SetSynchronizationContext(context);
+            // Frames run as fast as they can, but while a web request is out they keep to the wall clock, as in the
+            // engine, so that a wait of so many game seconds gives the server that much real time to answer.
+            if (Networking.UnityWebRequest.InFlight > 0)
+            {
+                var early = lastFrameAt + FrameTime - wall.Elapsed.TotalSeconds;
+                if (early > 0) Thread.Sleep(TimeSpan.FromSeconds(early));
+            }
+            lastFrameAt = wall.Elapsed.TotalSeconds;
             Time.Advance(FrameTime);
             InputState.BeginFrame();
             Physics.Step(Time.deltaTime);

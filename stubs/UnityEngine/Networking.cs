@@ -108,6 +108,11 @@ namespace UnityEngine.Networking
         UnityWebRequestAsyncOperation operation;
         bool aborted, disposed;
 
+        static int inFlight;
+
+        /// <summary>How many requests are out and not yet finished; the main loop keeps to the wall clock while any are.</summary>
+        internal static int InFlight => Volatile.Read(ref inFlight);
+
         Result outcome = Result.InProgress;
         long code;
         string errorText;
@@ -169,6 +174,7 @@ namespace UnityEngine.Networking
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; create a new one");
             if (EngineLoop.OnMainThread) AsyncOperation.mainContext = SynchronizationContext.Current;
             operation = new UnityWebRequestAsyncOperation(this);
+            Interlocked.Increment(ref inFlight);
             cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
 
             HttpRequestMessage message;
@@ -245,6 +251,7 @@ namespace UnityEngine.Networking
                 responseHeaders = headers;
                 if (body != null) downloadHandler?.Receive(body);
             }
+            Interlocked.Decrement(ref inFlight);
             // isDone is set last, so everything above is visible to whoever sees it true.
             operation.MarkDone();
         }
