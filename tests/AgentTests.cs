@@ -14,6 +14,7 @@ using Platform.Programs;
 using Platform.World;
 using UnityEngine;
 using Xunit;
+using static Ashgrid.Tests.Person;
 
 namespace Ashgrid.Tests
 {
@@ -244,7 +245,7 @@ namespace Ashgrid.Tests
             Assert.Equal("waited 2 s", Message(TestWorld.Call("wait", new { seconds = 2 })));
             Assert.InRange(Time.time - before, 2f, 2.2f);
 
-            var walk = Start("move_to", new { entity = "great-hall" });
+            var walk = TestWorld.Begin("move_to", new { entity = "great-hall" });
             EngineLoop.RunFor(1f);
             Assert.Equal("move_to great-hall", agent.CurrentAction);
             Assert.Equal("Stopped.", TestWorld.Call("stop").FirstText);
@@ -281,7 +282,7 @@ namespace Ashgrid.Tests
             Assert.StartsWith("No agent 'ghost'.", TestWorld.Call("observe", new { agent = "ghost" }).FirstText);
 
             // A new action replaces the one in progress, which ends with the reason.
-            var walk = Start("move_to", new { entity = "great-hall" });
+            var walk = TestWorld.Begin("move_to", new { entity = "great-hall" });
             EngineLoop.RunFor(0.5f);
             Assert.StartsWith("waited", Message(TestWorld.Call("wait", new { seconds = 0.5 })));
             Assert.Equal("replaced by wait 0.5s", Message(walk.Result));
@@ -302,7 +303,7 @@ namespace Ashgrid.Tests
 
             // With one, the agent is locked while the game runs; the brains' actions fail with why.
             TestWorld.Call("write_play_script", new { program = "pixel-baseball-derby", lua = "on('enter', function() end)" });
-            var entering = Start("move_to", new { entity = "pixel-baseball-derby-entrance" });
+            var entering = TestWorld.Begin("move_to", new { entity = "pixel-baseball-derby-entrance" });
             TestWorld.RunUntil(() => ProgramHost.ActiveGame != null, 30f, "the game to start");
             EngineLoop.RunFor(1f);
             Assert.Equal("move_to pixel-baseball-derby-entrance (Agent is playing Pixel Baseball Derby)", agent.CurrentAction);
@@ -471,16 +472,6 @@ namespace Ashgrid.Tests
             Environment.SetEnvironmentVariable("OPENAI_API_KEY", key);
         }
 
-        /// <summary>A click on the control the last frame drew with this text, as a person aims one.</summary>
-        static void Click(string text, int occurrence = 1)
-        {
-            var target = EngineScreen.FindAll(text)[occurrence - 1];
-            Assert.True(target.InView, text + " is out of view");
-            EngineInput.MouseClick(target.Point.x, target.Point.y);
-            EngineLoop.Frame();
-            EngineLoop.Frame();
-        }
-
         static void Hold(string keys, float seconds)
         {
             EngineInput.KeyDown(keys);
@@ -488,10 +479,6 @@ namespace Ashgrid.Tests
             EngineInput.KeyUp(keys);
             EngineLoop.RunFor(0.3f);
         }
-
-        /// <summary>Starts a tool call the way the brains do, without waiting for its answer.</summary>
-        static System.Threading.Tasks.Task<ToolResult> Start(string tool, object args) =>
-            AgentTools.Create().First(t => t.Name == tool).Handler(JObject.FromObject(args));
 
         static string Message(ToolResult result) => (string)JObject.Parse(result.FirstText)["message"];
     }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Platform.Agents.Mcp;
 using Platform.Agents.Scripting;
@@ -58,7 +57,7 @@ end)
 
             TestWorld.Call("write_play_script", new { program = Derby, lua = Strikeout });
             var output = Output();
-            var move = Begin("move_to", new { entity = DerbyDoor });
+            var move = TestWorld.Begin("move_to", new { entity = DerbyDoor });
             TestWorld.RunUntil(() => ProgramHost.ActiveGame != null, 30f, "the agent to walk in");
             var jump = Json(TestWorld.Call("jump"));
             Assert.False((bool)jump["success"]);
@@ -183,7 +182,7 @@ on('result', function(e) game.quit() error('boom') end)
             AtStep(dir, 2);
             TestWorld.Call("write_play_script", new { program = Derby, lua = Strikeout });
             AtStep(dir, 3);
-            var move = Begin("move_to", new { entity = DerbyDoor });
+            var move = TestWorld.Begin("move_to", new { entity = DerbyDoor });
             TestWorld.RunUntil(() => ProgramHost.ActiveGame != null && !ProgramHost.BlocksWorldUI,
                 30f, "the agent's derby to be on screen");
             AtStep(dir, 4);
@@ -346,10 +345,6 @@ end)
         // ---- helpers -------------------------------------------------------------------------------
 
         static JObject Json(ToolResult result) => JObject.Parse(result.FirstText);
-
-        /// <summary>Calls a tool as the brains do, without waiting for its answer.</summary>
-        static Task<ToolResult> Begin(string tool, object args) =>
-            AgentTools.Create().First(t => t.Name == tool).Handler(JObject.FromObject(args));
 
         /// <summary>What the play program prints and logs from now on, with its runner's own lines.</summary>
         static List<string> Output()

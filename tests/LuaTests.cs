@@ -9,6 +9,7 @@ using Platform.Interaction;
 using Platform.World;
 using UnityEngine;
 using Xunit;
+using static Ashgrid.Tests.Person;
 
 namespace Ashgrid.Tests
 {
@@ -16,23 +17,11 @@ namespace Ashgrid.Tests
     /// The Script tab and the Lua agent API: scripts run as the window runs them (its buttons, or
     /// LuaAgentRunner.Run as its Run calls it), what they did read back from the world and the Output.
     /// </summary>
-    public class LuaTests : IDisposable
+    // Keys other tests leave behind would point ask() at a server that is gone.
+    public class LuaTests : WithoutModelKeys
     {
-        static readonly string[] Vars = { "ANTHROPIC_API_KEY", "OPENAI_API_KEY", "ANTHROPIC_BASE_URL", "OPENAI_BASE_URL" };
-        readonly string[] saved = Vars.Select(Environment.GetEnvironmentVariable).ToArray();
         readonly List<string> output = new List<string>();
         LuaAgentRunner lua;
-
-        public LuaTests()
-        {
-            // Keys other tests leave behind would point ask() at a server that is gone.
-            foreach (var v in Vars) Environment.SetEnvironmentVariable(v, null);
-        }
-
-        public void Dispose()
-        {
-            for (var i = 0; i < Vars.Length; i++) Environment.SetEnvironmentVariable(Vars[i], saved[i]);
-        }
 
         /// <summary>A fresh world with the autopilot off, its Lua runner's Output collected.</summary>
         string Start(string dir = null)
@@ -53,24 +42,6 @@ namespace Ashgrid.Tests
         string Output => string.Join("\n", output);
 
         static string Example(string name) => AgentScriptLibrary.Examples.First(e => e.Name == name).Code;
-
-        static void Press(string keys)
-        {
-            EngineInput.Press(keys);
-            EngineLoop.Frame();
-            EngineLoop.Frame();
-        }
-
-        static void Click(string text)
-        {
-            var target = EngineScreen.FindAll(text).FirstOrDefault(t => t.InView);
-            Assert.True(target != null, $"nothing in view reads '{text}'\n{EngineScreen.Describe()}");
-            EngineInput.MouseClick(target.Point.x, target.Point.y);
-            EngineLoop.Frame();
-            EngineLoop.Frame();
-        }
-
-        static bool Drawn(string text) => EngineScreen.Controls.Any(c => c.Text.Contains(text));
 
         static string Prompt(string lamp)
         {

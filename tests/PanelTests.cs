@@ -1,17 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using ModelServer;
 using Newtonsoft.Json.Linq;
 using Platform.Agents.Llm;
-using Platform.Agents.Mcp;
 using Platform.Agents.Scripting;
 using Platform.Observer;
 using Platform.Programs;
 using Platform.UI;
 using UnityEngine;
 using Xunit;
+using static Ashgrid.Tests.Person;
 
 namespace Ashgrid.Tests
 {
@@ -19,30 +18,10 @@ namespace Ashgrid.Tests
     /// The Agent Brain window as a person uses it: keys, clicks and typing through the engine's input, what it
     /// shows read back from the screen. Its Agent and Play tabs, and Esc out of a game.
     /// </summary>
-    public class PanelTests : IDisposable
+    // The window's own key handling is under test, so no keys are left from other tests.
+    public class PanelTests : WithoutModelKeys
     {
-        static readonly string[] KeyVars = { "ANTHROPIC_API_KEY", "OPENAI_API_KEY", "ANTHROPIC_BASE_URL", "OPENAI_BASE_URL" };
-        readonly string[] savedVars = KeyVars.Select(Environment.GetEnvironmentVariable).ToArray();
-
-        public PanelTests()
-        {
-            // Other tests leave keys in the environment; here the window's own key handling is under test.
-            foreach (var v in KeyVars) Environment.SetEnvironmentVariable(v, null);
-        }
-
-        public void Dispose()
-        {
-            for (var i = 0; i < KeyVars.Length; i++) Environment.SetEnvironmentVariable(KeyVars[i], savedVars[i]);
-        }
-
         // ---- a person at the screen ----
-
-        static void Press(string keys)
-        {
-            EngineInput.Press(keys);
-            EngineLoop.Frame();
-            EngineLoop.Frame();
-        }
 
         /// <summary>A clipboard shortcut; the window acts on one a moment after the last.</summary>
         static void Shortcut(string keys)
@@ -54,31 +33,6 @@ namespace Ashgrid.Tests
         static void Type(string text)
         {
             EngineInput.Type(text);
-            EngineLoop.Frame();
-        }
-
-        /// <summary>The control drawn last frame that reads TEXT (or the field of that name), scrolled into view.</summary>
-        static EngineScreen.Target Target(string text)
-        {
-            var t = EngineScreen.FindAll(text).FirstOrDefault();
-            Assert.True(t != null, $"nothing drawn reads '{text}'\n{EngineScreen.Describe()}");
-            if (!t.InView)
-            {
-                var needed = EngineScreen.ScrollNeeded(t.Control, out var view);
-                Assert.True(view != null, $"'{text}' is out of view\n{EngineScreen.Describe()}");
-                EngineInput.MouseTo(view.Visible.center.x, view.Visible.center.y);
-                EngineInput.Scroll(needed);
-                EngineLoop.Frame();
-                t = EngineScreen.FindAll(text).First();
-            }
-            return t;
-        }
-
-        static void Click(string text)
-        {
-            var p = Target(text).Point;
-            EngineInput.MouseClick(p.x, p.y);
-            EngineLoop.Frame();
             EngineLoop.Frame();
         }
 
@@ -96,7 +50,6 @@ namespace Ashgrid.Tests
             EngineLoop.Frame();
         }
 
-        static bool Drawn(string text) => EngineScreen.Controls.Any(c => c.Text.Contains(text));
         static EngineScreen.Control Window => EngineScreen.Controls.FirstOrDefault(c => c.Kind == "window");
         static EngineScreen.Control Field(string name) => EngineScreen.Controls.First(c => c.Name == name);
         static EngineScreen.Control Toolbar(string option) => EngineScreen.Controls.First(c => c.Kind == "toolbar" && c.Options.Contains(option));
@@ -114,10 +67,6 @@ namespace Ashgrid.Tests
             Press("backquote");
             Click(tab);
         }
-
-        /// <summary>A tool call the way the brains make one, left running.</summary>
-        static Task<ToolResult> Begin(string tool, object args) =>
-            AgentTools.Create().First(t => t.Name == tool).Handler(JObject.FromObject(args));
 
         // ---- the window ----
 
@@ -365,7 +314,7 @@ namespace Ashgrid.Tests
             Assert.True(Drawn("PLAY PROGRAM API"));
 
             var play = PlayScriptRunner.Instance;
-            Begin("move_to", new { entity = "pixel-baseball-derby-entrance" });
+            TestWorld.Begin("move_to", new { entity = "pixel-baseball-derby-entrance" });
             TestWorld.RunUntil(() => play.IsActive && !ProgramHost.BlocksWorldUI, 30f, "the agent to walk in");
             EngineLoop.Frame();
             Assert.True(Drawn("playing pixel-baseball-derby · 0 errors"));
@@ -380,7 +329,7 @@ namespace Ashgrid.Tests
             TestWorld.Start(autopilotOff: true);
             TestWorld.Call("write_play_script", new { program = "pixel-baseball-derby", lua = PlayScriptLibrary.DerbyLevel1 });
             var play = PlayScriptRunner.Instance;
-            var walk = Begin("move_to", new { entity = "pixel-baseball-derby-entrance" });
+            var walk = TestWorld.Begin("move_to", new { entity = "pixel-baseball-derby-entrance" });
             TestWorld.RunUntil(() => play.IsActive && !ProgramHost.BlocksWorldUI, 30f, "the agent to walk in");
             OpenOn("Play");
             TestWorld.RunUntil(() => Drawn("\ttiming\t"), 30f, "the first pitch's result");
