@@ -149,7 +149,7 @@ namespace Platform.Characters
             part.GetComponent<Renderer>().sharedMaterial = mat;
         }
 
-        static Material RuntimeMaterial(Color color, float emission = 0f)
+        internal static Material RuntimeMaterial(Color color, float emission = 0f)
         {
             // Tied to URP's Lit shader and its property names; the _EMISSION keyword has to be
             // enabled before the emission color shows.

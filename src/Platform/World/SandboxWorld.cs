@@ -31,15 +31,15 @@ namespace Platform.World
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Build()
         {
-            stone = Lit(new Color(0.55f, 0.5f, 0.45f));
-            sand = Lit(new Color(0.76f, 0.62f, 0.42f));
-            metal = Lit(new Color(0.3f, 0.32f, 0.36f));
-            neon = Lit(new Color(0.1f, 0.85f, 1f), 2f);
-            lampGlow = Lit(new Color(1f, 0.75f, 0.4f), 1f);
-            skin = Lit(new Color(0.8f, 0.76f, 0.7f));
-            cloth = Lit(new Color(0.22f, 0.24f, 0.28f));
-            dark = Lit(new Color(0.09f, 0.1f, 0.12f));
-            glow = Lit(new Color(0.1f, 0.6f, 0.75f), 2f);
+            stone = HumanoidBody.RuntimeMaterial(new Color(0.55f, 0.5f, 0.45f));
+            sand = HumanoidBody.RuntimeMaterial(new Color(0.76f, 0.62f, 0.42f));
+            metal = HumanoidBody.RuntimeMaterial(new Color(0.3f, 0.32f, 0.36f));
+            neon = HumanoidBody.RuntimeMaterial(new Color(0.1f, 0.85f, 1f), 2f);
+            lampGlow = HumanoidBody.RuntimeMaterial(new Color(1f, 0.75f, 0.4f), 1f);
+            skin = HumanoidBody.RuntimeMaterial(new Color(0.8f, 0.76f, 0.7f));
+            cloth = HumanoidBody.RuntimeMaterial(new Color(0.22f, 0.24f, 0.28f));
+            dark = HumanoidBody.RuntimeMaterial(new Color(0.09f, 0.1f, 0.12f));
+            glow = HumanoidBody.RuntimeMaterial(new Color(0.1f, 0.6f, 0.75f), 2f);
 
             var world = new GameObject("Ashgrid").transform;
             Block("Ground", world, new Vector3(0f, -0.5f, 0f), new Vector3(260f, 1f, 260f), sand);
@@ -84,18 +84,6 @@ namespace Platform.World
             HumanView(world);
             Brains();
             Debug.Log($"[World] Ashgrid built: {WorldEntity.All.Count} entities.");
-        }
-
-        static Material Lit(Color color, float emission = 0f)
-        {
-            var m = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-            m.SetColor("_BaseColor", color);
-            if (emission > 0f)
-            {
-                m.EnableKeyword("_EMISSION");
-                m.SetColor("_EmissionColor", color * emission);
-            }
-            return m;
         }
 
         static GameObject Block(string name, Transform parent, Vector3 position, Vector3 size, Material material,
