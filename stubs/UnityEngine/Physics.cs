@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    /// <summary>Whether a query sees triggers: UseGlobal follows Physics.queriesHitTriggers.</summary>
+    /// <summary>Whether a query sees triggers: UseGlobal sees them, as the engine does by default.</summary>
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
@@ -43,12 +43,8 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-        /// <summary>Whether casts with QueryTriggerInteraction.UseGlobal see triggers; true, as the engine's default.</summary>
-        public static bool queriesHitTriggers { get; set; } = true;
 
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly List<Rigidbody> bodies = new List<Rigidbody>();
@@ -67,13 +63,11 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- casts
 
-        static bool SeesTriggers(QueryTriggerInteraction q) =>
-            q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            var triggers = SeesTriggers(q);
-            foreach (var c in colliders.ToList())
+            // UseGlobal sees triggers, as the engine's default queriesHitTriggers does.
+            var triggers = q != QueryTriggerInteraction.Ignore;
+            foreach (var c in colliders)
                 if (c.Live && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger))
                     yield return c;
         }
@@ -96,18 +90,6 @@ namespace UnityEngine
             }
             return found;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity,
-                                   int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>
         /// A sphere swept along the ray: the nearest collider it touches. Colliders the sphere already
@@ -141,13 +123,9 @@ namespace UnityEngine
                                       int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity,
-                                      int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>
         /// The solid (non-trigger) colliders whose boxes meet the region, with their shapes, except
-        /// those the filter refuses and those of bodies that do not detect collisions.
+        /// those the filter refuses.
         /// </summary>
         internal static List<(Collider collider, Shape shape)> Obstacles(Bounds region, Func<Collider, bool> keep)
         {
@@ -155,11 +133,8 @@ namespace UnityEngine
             foreach (var c in colliders)
             {
                 if (!c.Live || c.isTrigger) continue;
-                if (c is CharacterController cc && !cc.detectCollisions) continue;
                 var shape = c.WorldShape();
                 if (!shape.Aabb().Intersects(region) || !keep(c)) continue;
-                var body = c.attachedRigidbody;
-                if (body != null && !body.detectCollisions) continue;
                 result.Add((c, shape));
             }
             return result;
@@ -188,19 +163,19 @@ namespace UnityEngine
             var now = new HashSet<(Collider, Collider)>();
             if (triggers.Count > 0)
             {
-                var movers = live.Where(c => !c.isTrigger && (c is CharacterController cc ? cc.detectCollisions
-                    : c.attachedRigidbody is Rigidbody rb && rb.detectCollisions)).ToList();
+                // Each mover's body and box, worked out once for every trigger.
+                var movers = live.Where(c => !c.isTrigger && (c is CharacterController || c.attachedRigidbody != null))
+                    .Select(c => (collider: c, body: c.attachedRigidbody, box: c.bounds)).ToList();
                 foreach (var trigger in triggers)
                 {
                     var shape = trigger.WorldShape();
                     var box = shape.Aabb();
                     var triggerBody = trigger.attachedRigidbody;
-                    foreach (var other in movers)
+                    foreach (var (other, otherBody, b) in movers)
                     {
                         // A body's own triggers, and triggers inside a character, do not see it.
-                        if (triggerBody != null && triggerBody == other.attachedRigidbody) continue;
+                        if (triggerBody != null && triggerBody == otherBody) continue;
                         if (other is CharacterController && trigger.transform.IsChildOf(other.transform)) continue;
-                        var b = other.bounds;
                         if (!box.Intersects(b)) continue;
                         if (!shape.BoxPenetration(b.center, b.extents, out _, out _)) continue;
                         now.Add((trigger, other));

@@ -19,10 +19,6 @@ namespace UnityEngine
         const float Friction = 0.6f;
 
         public float mass { get => massValue; set => massValue = Math.Max(value, 1e-7f); }
-        public bool useGravity { get; set; } = true;
-
-        /// <summary>Off: the body's colliders neither block nor trigger anything (casts still see them).</summary>
-        public bool detectCollisions { get; set; } = true;
 
         /// <summary>Not moved by the simulation; becoming kinematic stops the body.</summary>
         public bool isKinematic
@@ -89,7 +85,7 @@ namespace UnityEngine
 
             var v = linearVelocity + pendingAcceleration * dt;
             pendingAcceleration = Vector3.zero;
-            if (useGravity) v += Physics.gravity * dt;
+            v += Physics.gravity * dt;
 
             var pos = transform.position;
             var grounded = false;

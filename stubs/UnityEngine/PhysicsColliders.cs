@@ -174,7 +174,6 @@ namespace UnityEngine
 
         /// <summary>The direction of the part of the move that touched (up, along the ground, or down).</summary>
         public Vector3 moveDirection { get; internal set; }
-        public float moveLength { get; internal set; }
     }
 
     /// <summary>
@@ -188,16 +187,12 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
-        public bool detectCollisions { get; set; } = true;
 
         /// <summary>True when the last move's downward part was stopped by something underneath.</summary>
         public bool isGrounded { get; private set; }
 
         /// <summary>How fast the last move carried the body (its displacement over the frame's time).</summary>
         public Vector3 velocity { get; private set; }
-
-        public CollisionFlags collisionFlags { get; private set; }
 
         // Contacts closer than this count as touching; bodies are pushed this much clear of surfaces.
         const float ContactMargin = 0.002f;
@@ -258,7 +253,6 @@ namespace UnityEngine
 
             transform.position = pos;
             velocity = Time.deltaTime > 0f ? (pos - start) / Time.deltaTime : Vector3.zero;
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
 
             if (hits.Count > 0)
@@ -311,7 +305,7 @@ namespace UnityEngine
                             hits.Add(new ControllerColliderHit
                             {
                                 controller = this, collider = collider, point = segPoint - normal * r, normal = normal,
-                                moveDirection = dir, moveLength = length,
+                                moveDirection = dir,
                             });
                     }
                     if (!pushed) break;

@@ -1,5 +1,4 @@
 // Plain stand-in for the Unity engine's Transform, written from the project's callers; not Unity's code.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -8,7 +7,7 @@ namespace UnityEngine
     public enum Space { World, Self }
 
     /// <summary>Position, rotation and scale of an object, and its place in the hierarchy.</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
@@ -18,10 +17,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public bool IsChildOf(Transform other) => this == other || (parentTransform != null && parentTransform.IsChildOf(other));
 
         public Vector3 position
@@ -53,8 +48,6 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-
         /// <summary>A local point to world space, through every parent.</summary>
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -73,10 +66,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             var q = Quaternion.Euler(eulers);
@@ -86,18 +75,6 @@ namespace UnityEngine
 
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
 
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = localRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -145,18 +122,6 @@ namespace UnityEngine
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
             newParent?.children.Add(this);
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentTransform == null) return;
-            parentTransform.children.Remove(this);
-            parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToList()) c.SetParent(null, true);
         }
 
         /// <summary>Sends Awake/OnEnable or OnDisable down the hierarchy when its active state changes.</summary>
