@@ -241,7 +241,7 @@ namespace UnityEngine.AI
                 foreach (var (x, z) in new[] { (r.x0 - corner + grow, r.z0 - corner + grow), (r.x1 + corner - grow, r.z0 - corner + grow),
                                                (r.x0 - corner + grow, r.z1 + corner - grow), (r.x1 + corner - grow, r.z1 + corner - grow) })
                 {
-                    if (rects.Any(o => x > o.x0 && x < o.x1 && z > o.z0 && z < o.z1)) continue;
+                    if (rects.Any(o => Inside(new Vector3(x, 0f, z), o))) continue;
                     if (!Under(new Vector3(x, Math.Max(a.y, b.y) + StandTolerance, z), 3f, out _, out var ground)) continue;
                     nodes.Add(new Vector3(x, ground.y, z));
                 }

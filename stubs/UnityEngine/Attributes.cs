@@ -1,6 +1,5 @@
 // Plain stand-in for the Unity engine's attributes and events, written from the project's callers; not Unity's code.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -78,13 +77,13 @@ namespace UnityEngine.Serialization
 
 namespace UnityEngine.Events
 {
-    /// <summary>A serialisable event: listeners added in code run on Invoke.</summary>
+    /// <summary>
+    /// A serialisable event. Its listeners are wired in the editor, and with no editor or scene here it has none,
+    /// so Invoke calls nothing.
+    /// </summary>
     [Serializable]
     public class UnityEvent<T0>
     {
-        readonly List<Action<T0>> listeners = new List<Action<T0>>();
-        public void AddListener(Action<T0> call) => listeners.Add(call);
-        public void RemoveListener(Action<T0> call) => listeners.Remove(call);
-        public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
+        public void Invoke(T0 arg) { }
     }
 }

@@ -23,7 +23,8 @@ namespace UnityEngine
         static readonly System.Diagnostics.Stopwatch wall = System.Diagnostics.Stopwatch.StartNew();
         static double lastFrameAt;
 
-        internal static IEnumerable<Object> LiveObjects => live.Where(o => !o.destroyed).ToList();
+        // Destroyed objects leave the list as they are destroyed.
+        internal static IEnumerable<Object> LiveObjects => live;
         internal static void Register(Object o) => live.Add(o);
         internal static void Unregister(Object o) => live.Remove(o);
 
@@ -38,7 +39,7 @@ namespace UnityEngine
         public static void Boot(params Assembly[] assemblies)
         {
             EnterMainThread();
-            foreach (var o in live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) o.DestroyNow();
+            DestroyAll();
             live.Clear();
             pendingDestroy.Clear();
             nextFrame.Clear();
@@ -71,9 +72,14 @@ namespace UnityEngine
         {
             if (!Booted) return;
             EnterMainThread();
-            foreach (var o in live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) o.DestroyNow();
+            DestroyAll();
             PlayerPrefs.Save();
             Booted = false;
+        }
+
+        static void DestroyAll()
+        {
+            foreach (var o in live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) o.DestroyNow();
         }
 
         /// <summary>Makes the calling thread the main thread, with the engine's SynchronizationContext.</summary>
@@ -121,8 +127,7 @@ namespace UnityEngine
         /// <summary>One frame: input, physics, Start, Update, coroutines, continuations, LateUpdate, OnGUI, destroys.</summary>
         public static void Frame()
         {
-            if (!OnMainThread) EnterMainThread();
-            SynchronizationContext.SetSynchronizationContext(context);
+            EnterMainThread();
             // Frames run as fast as they can, but while a web request is out they keep to the wall clock, as in the
             // engine, so that a wait of so many game seconds gives the server that much real time to answer.
             if (Networking.UnityWebRequest.InFlight > 0)

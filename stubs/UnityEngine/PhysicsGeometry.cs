@@ -32,18 +32,20 @@ namespace UnityEngine
         Vector3 ToLocal(Vector3 p) => Quaternion.Inverse(rotation) * (p - center);
         Vector3 ToWorld(Vector3 p) => rotation * p + center;
 
+        /// <summary>Half the size of the axis-aligned box around a box of these half extents turned by q.</summary>
+        static Vector3 Extents(Quaternion q, Vector3 half)
+        {
+            Vector3 ax = q * Vector3.right, ay = q * Vector3.up, az = q * Vector3.forward;
+            return new Vector3(
+                Math.Abs(ax.x) * half.x + Math.Abs(ay.x) * half.y + Math.Abs(az.x) * half.z,
+                Math.Abs(ax.y) * half.x + Math.Abs(ay.y) * half.y + Math.Abs(az.y) * half.z,
+                Math.Abs(ax.z) * half.x + Math.Abs(ay.z) * half.y + Math.Abs(az.z) * half.z);
+        }
+
         /// <summary>The world axis-aligned box holding the shape.</summary>
         public Bounds Aabb()
         {
-            if (kind == ShapeKind.Box)
-            {
-                Vector3 ax = rotation * Vector3.right, ay = rotation * Vector3.up, az = rotation * Vector3.forward;
-                var e = new Vector3(
-                    Math.Abs(ax.x) * half.x + Math.Abs(ay.x) * half.y + Math.Abs(az.x) * half.z,
-                    Math.Abs(ax.y) * half.x + Math.Abs(ay.y) * half.y + Math.Abs(az.y) * half.z,
-                    Math.Abs(ax.z) * half.x + Math.Abs(ay.z) * half.y + Math.Abs(az.z) * half.z);
-                return new Bounds(center, e * 2f);
-            }
+            if (kind == ShapeKind.Box) return new Bounds(center, Extents(rotation, half) * 2f);
             var r = new Vector3(radius, radius, radius);
             var box = new Bounds();
             box.SetMinMax(Vector3.Min(a, b) - r, Vector3.Max(a, b) + r);
@@ -247,11 +249,7 @@ namespace UnityEngine
                 // generous for turned ones.
                 var inv = Quaternion.Inverse(rotation);
                 var c = inv * (boxCenter - center);
-                Vector3 ax = inv * Vector3.right, ay = inv * Vector3.up, az = inv * Vector3.forward;
-                var e = new Vector3(
-                    Math.Abs(ax.x) * boxHalf.x + Math.Abs(ay.x) * boxHalf.y + Math.Abs(az.x) * boxHalf.z,
-                    Math.Abs(ax.y) * boxHalf.x + Math.Abs(ay.y) * boxHalf.y + Math.Abs(az.y) * boxHalf.z,
-                    Math.Abs(ax.z) * boxHalf.x + Math.Abs(ay.z) * boxHalf.y + Math.Abs(az.z) * boxHalf.z);
+                var e = Extents(inv, boxHalf);
                 var best = float.PositiveInfinity;
                 var bestN = Vector3.up;
                 for (var i = 0; i < 3; i++)
