@@ -43,23 +43,11 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0) return false;
-            var start = offsetSamples * channels;
-            var n = Math.Min(data.Length, this.data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
     }
 
-    /// <summary>Plays clips: its settings, and whether a clip started with Play is still playing on the game clock.</summary>
+    /// <summary>Plays clips: only its settings are kept, since nothing is heard here.</summary>
     public class AudioSource : Behaviour
     {
-        float playUntil = -1f;
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -68,41 +56,10 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
 
-        /// <summary>The last clip PlayOneShot started, for checks.</summary>
-        internal AudioClip lastOneShot;
-
-        public bool isPlaying => playUntil >= 0f && isActiveAndEnabled && (loop || Time.time < playUntil);
-
-        public void Play()
-        {
-            if (clip == null) return;
-            playUntil = Time.time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch));
-        }
-
-        public void Stop() => playUntil = -1f;
-
-        public void Pause() => playUntil = -1f;
-
-        /// <summary>Plays a clip over whatever is playing, without changing clip or isPlaying.</summary>
+        /// <summary>Plays a clip over whatever is playing; nothing is heard here.</summary>
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null) return;
-            lastOneShot = clip;
-        }
-
-        internal override void OnBecameEnabled()
-        {
-            base.OnBecameEnabled();
-            if (playOnAwake && clip != null) Play();
-        }
-
-        internal override void OnBecameDisabled()
-        {
-            base.OnBecameDisabled();
-            Stop();
-        }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     /// <summary>The ears of the scene: only its enabled flag and the global volume are kept.</summary>

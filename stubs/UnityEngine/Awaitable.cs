@@ -3,16 +3,12 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace UnityEngine
 {
     /// <summary>Something to await that finishes on a later frame of the main loop.</summary>
     public sealed class Awaitable
     {
-        // The main loop's context, remembered so a continuation queued from another thread still reaches it.
-        static SynchronizationContext mainContext;
-
         readonly CancellationToken token;
 
         Awaitable(CancellationToken token) { this.token = token; }
@@ -20,7 +16,6 @@ namespace UnityEngine
         /// <summary>Resumes the awaiting code on the next frame; throws OperationCanceledException if the token was cancelled.</summary>
         public static Awaitable NextFrameAsync(CancellationToken cancellationToken = default)
         {
-            if (EngineLoop.OnMainThread) mainContext = SynchronizationContext.Current;
             return new Awaitable(cancellationToken);
         }
 
@@ -29,10 +24,8 @@ namespace UnityEngine
         static void Schedule(Action continuation)
         {
             if (EngineLoop.OnMainThread) { EngineLoop.OnNextFrame(continuation); return; }
-            // From another thread: the main loop's context runs it between frames, and it waits one more frame there.
-            var context = mainContext;
-            if (context != null) context.Post(_ => EngineLoop.OnNextFrame(continuation), null);
-            else Task.Delay(TimeSpan.FromSeconds(EngineLoop.FrameTime)).ContinueWith(_ => continuation());
+            // From another thread: the main loop runs it between frames, and it waits one more frame there.
+            EngineLoop.Post(() => EngineLoop.OnNextFrame(continuation));
         }
 
         public readonly struct Awaiter : INotifyCompletion

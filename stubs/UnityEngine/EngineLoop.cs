@@ -185,6 +185,9 @@ namespace UnityEngine
         /// <summary>Runs the action at the next frame, on the main loop.</summary>
         internal static void OnNextFrame(Action a) => nextFrame.Add(a);
 
+        /// <summary>Runs the action on the main loop between frames; callable from any thread.</summary>
+        internal static void Post(Action a) => context.Post(_ => a(), null);
+
         /// <summary>Runs a coroutine to its next yield; a yielded IEnumerator runs as a nested coroutine.</summary>
         internal static void StepCoroutine(Coroutine co)
         {

@@ -15,34 +15,10 @@ namespace UnityEngine
     public class AsyncOperation
     {
         volatile bool done;
-        Action<AsyncOperation> completedHandlers;
 
         public bool isDone => done;
-        public float progress => done ? 1f : 0f;
 
-        /// <summary>Called on the main loop when the operation has finished (at once if it already has).</summary>
-        public event Action<AsyncOperation> completed
-        {
-            add { if (done) value?.Invoke(this); else completedHandlers += value; }
-            remove => completedHandlers -= value;
-        }
-
-        internal void MarkDone()
-        {
-            done = true;
-            var handlers = completedHandlers;
-            completedHandlers = null;
-            if (handlers != null) EngineLoopPost(() => handlers(this));
-        }
-
-        // The completed handlers run on the main loop's next frame, wherever the operation finished.
-        static void EngineLoopPost(Action a)
-        {
-            if (EngineLoop.OnMainThread) EngineLoop.OnNextFrame(a);
-            else mainContext?.Post(_ => a(), null);
-        }
-
-        internal static SynchronizationContext mainContext;
+        internal void MarkDone() => done = true;
     }
 }
 
@@ -78,12 +54,7 @@ namespace UnityEngine.Networking
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
-    }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     /// <summary>
     /// One HTTP request. SendWebRequest starts it on the thread pool; the operation's isDone turns true once the
@@ -103,7 +74,6 @@ namespace UnityEngine.Networking
 
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly object gate = new object();
-        Dictionary<string, string> responseHeaders;
         CancellationTokenSource cancel;
         UnityWebRequestAsyncOperation operation;
         bool aborted, disposed;
@@ -155,25 +125,12 @@ namespace UnityEngine.Networking
             requestHeaders[name] = value ?? "";
         }
 
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
-
-        public string GetResponseHeader(string name)
-        {
-            lock (gate) return responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            lock (gate) return responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders, StringComparer.OrdinalIgnoreCase);
-        }
-
         /// <summary>Starts the request; a request is sent once.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; create a new one");
-            if (EngineLoop.OnMainThread) AsyncOperation.mainContext = SynchronizationContext.Current;
-            operation = new UnityWebRequestAsyncOperation(this);
+            operation = new UnityWebRequestAsyncOperation();
             Interlocked.Increment(ref inFlight);
             cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
 
@@ -181,7 +138,7 @@ namespace UnityEngine.Networking
             try { message = BuildMessage(); }
             catch (Exception e)
             {
-                Finish(Result.ConnectionError, 0, e.Message, null, null);
+                Finish(Result.ConnectionError, 0, e.Message, null);
                 return operation;
             }
             var token = cancel.Token;
@@ -220,27 +177,24 @@ namespace UnityEngine.Networking
                 using (var response = await client.SendAsync(message, HttpCompletionOption.ResponseContentRead, token).ConfigureAwait(false))
                 {
                     var body = await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var h in response.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in response.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);
                     var status = (int)response.StatusCode;
-                    if (status >= 200 && status < 300) Finish(Result.Success, status, null, body, headers);
-                    else Finish(Result.ProtocolError, status, $"HTTP/1.1 {status} {response.ReasonPhrase ?? ""}".TrimEnd(), body, headers);
+                    if (status >= 200 && status < 300) Finish(Result.Success, status, null, body);
+                    else Finish(Result.ProtocolError, status, $"HTTP/1.1 {status} {response.ReasonPhrase ?? ""}".TrimEnd(), body);
                 }
             }
             catch (OperationCanceledException)
             {
-                Finish(Result.ConnectionError, 0, aborted ? "Request aborted" : "Request timeout", null, null);
+                Finish(Result.ConnectionError, 0, aborted ? "Request aborted" : "Request timeout", null);
             }
             catch (Exception e)
             {
                 var inner = e;
                 while (inner.InnerException != null) inner = inner.InnerException;
-                Finish(Result.ConnectionError, 0, inner.Message, null, null);
+                Finish(Result.ConnectionError, 0, inner.Message, null);
             }
         }
 
-        void Finish(Result how, long status, string message, byte[] body, Dictionary<string, string> headers)
+        void Finish(Result how, long status, string message, byte[] body)
         {
             lock (gate)
             {
@@ -248,7 +202,6 @@ namespace UnityEngine.Networking
                 outcome = how;
                 code = status;
                 errorText = message;
-                responseHeaders = headers;
                 if (body != null) downloadHandler?.Receive(body);
             }
             Interlocked.Decrement(ref inFlight);
@@ -262,7 +215,7 @@ namespace UnityEngine.Networking
             if (operation == null || operation.isDone) return;
             aborted = true;
             try { cancel?.Cancel(); } catch (ObjectDisposedException) { }
-            Finish(Result.ConnectionError, 0, "Request aborted", null, null);
+            Finish(Result.ConnectionError, 0, "Request aborted", null);
         }
 
         public void Dispose()

@@ -3,7 +3,6 @@
 // camera render leaves its background colour in the target texture.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -14,33 +13,6 @@ namespace UnityEngine
     public enum LightShadows { None, Hard, Soft }
 
     public enum SpriteMeshType { FullRect, Tight }
-
-    /// <summary>
-    /// The screen's size in pixels. Screen belongs to the input part; it is read by reflection so cameras work
-    /// before and after that part lands, with 1280 x 720 while it is missing.
-    /// </summary>
-    internal static class ScreenSize
-    {
-        static bool looked;
-        static PropertyInfo widthProperty, heightProperty;
-
-        public static int Width => Read(ref widthProperty, "width", 1280);
-        public static int Height => Read(ref heightProperty, "height", 720);
-
-        static int Read(ref PropertyInfo property, string name, int fallback)
-        {
-            if (!looked)
-            {
-                looked = true;
-                var screen = typeof(ScreenSize).Assembly.GetType("UnityEngine.Screen");
-                widthProperty = screen?.GetProperty("width", BindingFlags.Public | BindingFlags.Static);
-                heightProperty = screen?.GetProperty("height", BindingFlags.Public | BindingFlags.Static);
-            }
-            if (property == null) return fallback;
-            var value = property.GetValue(null);
-            return value is int i && i > 0 ? i : fallback;
-        }
-    }
 
     /// <summary>A camera: its projection and clear settings. Render fills its target with the background colour.</summary>
     public class Camera : Behaviour
@@ -70,8 +42,8 @@ namespace UnityEngine
         /// <summary>Goes back to the aspect of the target texture or the screen.</summary>
         public void ResetAspect() => aspectOverride = null;
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : ScreenSize.Width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : ScreenSize.Height;
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
         /// <summary>The enabled camera on an active object tagged MainCamera, else the first enabled camera.</summary>
         public static Camera main
@@ -79,7 +51,6 @@ namespace UnityEngine
             get
             {
                 Camera first = null;
-                cameras.RemoveAll(c => c.destroyed);
                 foreach (var c in cameras)
                 {
                     if (!c.isActiveAndEnabled) continue;
@@ -293,15 +264,8 @@ namespace UnityEngine.Rendering
 
         public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => false;
 
-        /// <summary>Renders the camera into the request's destination, as Camera.Render would.</summary>
-        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data)
-        {
-            if (camera == null || !(data is StandardRequest request) || request.destination == null) return;
-            var saved = camera.targetTexture;
-            camera.targetTexture = request.destination;
-            try { camera.Render(); }
-            finally { camera.targetTexture = saved; }
-        }
+        /// <summary>Never reached: SupportsRenderRequest says no, so callers render the camera themselves.</summary>
+        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) { }
     }
 }
 
@@ -310,9 +274,7 @@ namespace UnityEngine.Rendering.Universal
     /// <summary>The pipeline's per-camera settings: which of the pipeline's renderers draws the camera.</summary>
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        internal int rendererIndex = -1;
-
-        public void SetRenderer(int index) => rendererIndex = index;
+        public void SetRenderer(int index) { }
     }
 
     /// <summary>The 2D pixel-perfect camera's settings: kept, not applied.</summary>

@@ -43,11 +43,6 @@ namespace UnityEngine
                 return id;
             }
         }
-
-        internal static string NameOf(int id)
-        {
-            lock (ids) return ids.FirstOrDefault(p => p.Value == id).Key;
-        }
     }
 
     /// <summary>A shader with property values and keywords.</summary>
@@ -97,8 +92,6 @@ namespace UnityEngine
         }
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => values.ContainsKey(nameID) || IsMainColor(nameID);
@@ -116,11 +109,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
 
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -136,11 +124,9 @@ namespace UnityEngine
             queue = source.queue;
         }
 
-        static bool IsMainColor(int nameID)
-        {
-            var n = Shader.NameOf(nameID);
-            return n == "_Color" || n == "_BaseColor";
-        }
+        static readonly int ColorId = Shader.PropertyToID("_Color"), BaseColorId = Shader.PropertyToID("_BaseColor");
+
+        static bool IsMainColor(int nameID) => nameID == ColorId || nameID == BaseColorId;
     }
 
     /// <summary>Per-renderer overrides of material properties.</summary>
