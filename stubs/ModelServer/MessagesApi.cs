@@ -31,13 +31,7 @@ namespace ModelServer
 
         static IEnumerable<JObject> Blocks(JToken message) => (message["content"] as JArray ?? new JArray()).OfType<JObject>();
 
-        static string TextOf(JToken content)
-        {
-            if (content == null || content.Type == JTokenType.Null) return "";
-            if (content.Type == JTokenType.String) return (string)content;
-            return string.Join("\n", (content as JArray ?? new JArray()).OfType<JObject>()
-                .Where(b => (string)b["type"] == "text").Select(b => (string)b["text"]));
-        }
+        static string TextOf(JToken content) => PlainModel.TextOf(content, "text");
 
         static void AddImage(ConversationFacts facts, JObject block)
         {

@@ -131,10 +131,10 @@ namespace ModelServer
         static string FinalText(ConversationFacts facts)
         {
             string text;
-            if (facts.OfferedTools.Count == 0 && facts.LastResultText == null)
-                text = "You asked: " + Shorten(FirstLine(facts.LastUserText.Length > 0 ? facts.LastUserText : facts.Goal), 200);
-            else if (facts.LastResultText != null)
+            if (facts.LastResultText != null)
                 text = "Done. Last result" + (facts.LastResultIsError ? " (error)" : "") + ": " + Shorten(facts.LastResultText, QuoteLimit);
+            else if (facts.OfferedTools.Count == 0)
+                text = "You asked: " + Shorten(FirstLine(facts.LastUserText.Length > 0 ? facts.LastUserText : facts.Goal), 200);
             else
                 text = "Done. Goal: " + Shorten(FirstLine(facts.Goal), 200);
             foreach (var size in facts.ImageSizes.Take(3))
@@ -155,6 +155,15 @@ namespace ModelServer
         {
             s = Regex.Replace(s ?? "", @"\s+", " ").Trim();
             return s.Length > max ? s.Substring(0, max) + "…" : s;
+        }
+
+        /// <summary>A message's text: the string itself, or the text of its parts of these types, a line each.</summary>
+        public static string TextOf(JToken content, params string[] partTypes)
+        {
+            if (content == null || content.Type == JTokenType.Null) return "";
+            if (content.Type == JTokenType.String) return (string)content;
+            return string.Join("\n", (content as JArray ?? new JArray()).OfType<JObject>()
+                .Where(p => partTypes.Contains((string)p["type"])).Select(p => (string)p["text"]));
         }
 
         /// <summary>The number of base64 characters in a data URL or a raw base64 string.</summary>

@@ -18,8 +18,8 @@ namespace ModelServer
                 return 2;
             }
 
-            var server = new StandInServer();
-            try { server.Start(port); }
+            StandInServer server;
+            try { server = StandInServer.StartNew(port); }
             catch (HttpListenerException ex)
             {
                 Console.Error.WriteLine("cannot listen on 127.0.0.1:" + port + ": " + ex.Message);

@@ -66,13 +66,7 @@ namespace ModelServer
             return input.OfType<JObject>().ToList();
         }
 
-        static string TextOfContent(JToken content)
-        {
-            if (content == null || content.Type == JTokenType.Null) return "";
-            if (content.Type == JTokenType.String) return (string)content;
-            return string.Join("\n", (content as JArray ?? new JArray()).OfType<JObject>()
-                .Where(p => (string)p["type"] == "input_text" || (string)p["type"] == "output_text").Select(p => (string)p["text"]));
-        }
+        static string TextOfContent(JToken content) => PlainModel.TextOf(content, "input_text", "output_text");
 
         static void AddImages(ConversationFacts facts, JToken parts)
         {
@@ -112,7 +106,7 @@ namespace ModelServer
                     case "function_call_output":
                         // The output carries no error flag; the provider marks errors with a prefix.
                         var output = item["output"];
-                        facts.LastResultText = output.Type == JTokenType.String ? (string)output : TextOfContent(output);
+                        facts.LastResultText = TextOfContent(output);
                         AddImages(facts, output);
                         break;
                 }
