@@ -26,8 +26,7 @@ namespace Runner
             table["hold"] = rest =>
             {
                 var parts = Split(rest, 2, "hold KEY SECONDS");
-                var seconds = Seconds(parts[1]);
-                EngineInput.ParseKeys(parts[0]);
+                var seconds = Number(parts[1]);
                 EngineInput.KeyDown(parts[0]);
                 EngineLoop.RunFor(seconds);
                 EngineInput.KeyUp(parts[0]);

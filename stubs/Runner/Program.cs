@@ -3,7 +3,6 @@
 // commands on standard input, one a line, printing the engine's log as it goes.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Reflection;
 using UnityEngine;
 
@@ -14,7 +13,7 @@ namespace Runner
         /// <summary>The typed commands: each takes the rest of its line and returns false to stop.</summary>
         static readonly Dictionary<string, Func<string, bool>> commands = new Dictionary<string, Func<string, bool>>
         {
-            ["wait"] = rest => { EngineLoop.RunFor(Seconds(rest)); return true; },
+            ["wait"] = rest => { EngineLoop.RunFor(Number(rest)); return true; },
             ["quit"] = _ => false,
         };
 
@@ -49,8 +48,6 @@ namespace Runner
             Console.WriteLine($"[{Time.time,8:0.00}] quit");
             return 0;
         }
-
-        static float Seconds(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
         /// <summary>The input and screen commands; filled in by InputCommands.cs.</summary>
         static partial void AddInputCommands(Dictionary<string, Func<string, bool>> table);

@@ -171,7 +171,6 @@ namespace UnityEngine
                 pendingDestroy.Remove(d);
                 d.obj.DestroyNow();
             }
-            InputState.EndFrame();
         }
 
         static void Run(Action a)

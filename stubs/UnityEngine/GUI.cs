@@ -385,11 +385,8 @@ namespace UnityEngine
                         cache.windows[id] = group;
                         cache.windowRects[id] = rect;
                     }
-                    else if (cache.windows.TryGetValue(id, out var recorded))
-                    {
-                        group = recorded;
-                        group.ResetCursors();
-                    }
+                    // Its cursors were reset with the whole cache at the start of the pass.
+                    else if (cache.windows.TryGetValue(id, out var recorded)) group = recorded;
                 }
                 if (group == null)
                 {
@@ -410,9 +407,7 @@ namespace UnityEngine
                 GUIState.windows.Remove(ctx);
             }
             var e = E;
-            if (e != null && e.type == EventType.MouseDown && GUIState.Top.rect.Contains(GUIState.screenMouse)
-                && new Rect(rect.position + GUIState.Offset, rect.size).Contains(GUIState.screenMouse))
-                e.Use();
+            if (e != null && e.type == EventType.MouseDown && GUIState.Hit(rect)) e.Use();
             return ctx.rect;
         }
 
@@ -523,7 +518,7 @@ namespace UnityEngine
             return GUILayoutUtility.Last = group.Fallback(new Vector2(probe.natW, probe.fixedH >= 0f ? probe.fixedH : size.y), probe.StretchW);
         }
 
-        static Rect ControlRect(GUIContent content, GUIStyle style, GUILayoutOption[] options) =>
+        internal static Rect ControlRect(GUIContent content, GUIStyle style, GUILayoutOption[] options) =>
             ControlRect(content, style, (style ?? GUIStyle.none).CalcSize(content), options);
 
         // ---- labels, boxes ----
@@ -658,8 +653,6 @@ namespace UnityEngine
                     group = new LayoutGroup(vertical, style ?? GroupStyle, options);
                     group.rect = parent.Fallback(new Vector2(0f, 24f), true);
                 }
-                group.cursor = 0;
-                group.issuedAny = false;
             }
             GUIState.groups.Add(group);
             GUILayoutUtility.Last = group.rect;
@@ -702,8 +695,6 @@ namespace UnityEngine
                     scroll.rect = parent.Fallback(new Vector2(0f, h), true);
                     scroll.body.rect = new Rect(0f, 0f, scroll.rect.width, scroll.rect.height);
                 }
-                scroll.body.cursor = 0;
-                scroll.body.issuedAny = false;
             }
             var view = scroll.View;
             if (!GUIState.layoutPass)
@@ -726,11 +717,7 @@ namespace UnityEngine
 
         public static void EndScrollView() => EndScrollView(true);
 
-        public static void EndScrollView(bool handleScrollWheel)
-        {
-            if (GUIState.groups.Count > 1) GUIState.groups.RemoveAt(GUIState.groups.Count - 1);
-            GUIState.PopClip();
-        }
+        public static void EndScrollView(bool handleScrollWheel) => EndArea();
 
         // ---- areas ----
 
@@ -748,11 +735,8 @@ namespace UnityEngine
                     group = new LayoutGroup(true, style ?? GroupStyle, null);
                     cache.areas.Add((group, screenRect));
                 }
-                else if (GUIState.areaIndex < cache.areas.Count)
-                {
-                    group = cache.areas[GUIState.areaIndex].group;
-                    group.ResetCursors();
-                }
+                // Its cursors were reset with the whole cache at the start of the pass.
+                else if (GUIState.areaIndex < cache.areas.Count) group = cache.areas[GUIState.areaIndex].group;
             }
             GUIState.areaIndex++;
             if (group == null)
@@ -766,7 +750,7 @@ namespace UnityEngine
 
         public static void EndArea()
         {
-            if (GUIState.groups.Count > 1) GUIState.groups.RemoveAt(GUIState.groups.Count - 1);
+            EndGroup();
             GUIState.PopClip();
         }
 
@@ -811,6 +795,6 @@ namespace UnityEngine
             GUILayout.ControlRect(null, GUIStyle.none, new Vector2(width, height), options);
 
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) =>
-            GUILayout.ControlRect(content, style, (style ?? GUIStyle.none).CalcSize(content), options);
+            GUILayout.ControlRect(content, style, options);
     }
 }

@@ -80,8 +80,6 @@ namespace UnityEngine
         /// <summary>No text and no image. A fresh one each time, so a caller cannot change the shared one.</summary>
         public static GUIContent none => new GUIContent("");
 
-        internal static GUIContent Temp(string t) => new GUIContent(t);
-
         public override string ToString() => text;
     }
 

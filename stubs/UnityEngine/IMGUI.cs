@@ -160,7 +160,7 @@ namespace UnityEngine
         /// <summary>From the current window's or scroll view's coordinates to screen GUI coordinates.</summary>
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint + GUIState.Offset;
         public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint - GUIState.Offset;
-        public static Rect GUIToScreenRect(Rect guiRect) => new Rect(guiRect.position + GUIState.Offset, guiRect.size);
+        public static Rect GUIToScreenRect(Rect guiRect) => GUIState.ToScreen(guiRect);
         public static Rect ScreenToGUIRect(Rect screenRect) => new Rect(screenRect.position - GUIState.Offset, screenRect.size);
     }
 
@@ -513,11 +513,7 @@ namespace UnityEngine
             if (evt != null) evt.mousePosition = screenMouse - Top.offset;
         }
 
-        internal static void PopClip()
-        {
-            if (clips.Count > 1) clips.RemoveAt(clips.Count - 1);
-            if (evt != null) evt.mousePosition = screenMouse - Top.offset;
-        }
+        internal static void PopClip() => TruncateClips(clips.Count - 1);
 
         internal static Rect Intersect(Rect a, Rect b)
         {

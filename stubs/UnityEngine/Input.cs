@@ -111,11 +111,6 @@ namespace UnityEngine
         public static void KeyDown(Key key) => InputState.Queue(0, InputState.Raw.KeyDown(key));
         public static void KeyUp(Key key) => InputState.Queue(0, InputState.Raw.KeyUp(key));
 
-        /// <summary>Holds the key from the next frame on (the same as KeyDown).</summary>
-        public static void Hold(string key) => KeyDown(key);
-        /// <summary>Lets the key go at the next frame (the same as KeyUp).</summary>
-        public static void Release(string key) => KeyUp(key);
-
         /// <summary>
         /// Down at the next frame and up at the one after. "ctrl+enter" holds ctrl, presses enter, and lets both go
         /// together.
@@ -166,9 +161,6 @@ namespace UnityEngine
 
         /// <summary>The pointer in GUI pixels from the top-left corner.</summary>
         public static Vector2 PointerPosition => InputState.PointerGui;
-
-        /// <summary>Whether the key is down now.</summary>
-        public static bool IsDown(string key) => Keyboard.current[ParseKey(key)].isPressed;
     }
 
     /// <summary>The input state the engine loop drives: BeginFrame applies what EngineInput queued.</summary>
@@ -343,8 +335,6 @@ namespace UnityEngine
             kb.UpdateDerived();
             InputAction.UpdateAll();
         }
-
-        public static void EndFrame() => guiEvents.Clear();
 
         /// <summary>The IMGUI events of this frame, in the order they happened.</summary>
         internal static List<Event> TakeGuiEvents()

@@ -111,7 +111,15 @@ namespace UnityEngine.InputSystem
 
         internal void Alias(string alias, InputControl control) => controls[alias] = control;
 
-        internal abstract void Clear();
+        /// <summary>Lets go of every button and zeroes every vector.</summary>
+        internal void Clear()
+        {
+            foreach (var c in allControls)
+            {
+                if (c is ButtonControl b) b.Clear();
+                if (c is Vector2Control v) v.value = Vector2.zero;
+            }
+        }
 
         public override string ToString() => name;
     }
@@ -342,12 +350,6 @@ namespace UnityEngine.InputSystem
                 if (keys[(int)k.key].isPressed) { any = true; break; }
             anyKey.Set(any);
         }
-
-        internal override void Clear()
-        {
-            foreach (var c in allControls)
-                if (c is ButtonControl b) b.Clear();
-        }
     }
 
     /// <summary>A pointing device. The stand-in has one, the mouse.</summary>
@@ -368,15 +370,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control delta { get; }
         /// <summary>The primary press (for the mouse, its left button).</summary>
         public ButtonControl press { get; }
-
-        internal override void Clear()
-        {
-            foreach (var c in allControls)
-            {
-                if (c is ButtonControl b) b.Clear();
-                if (c is Vector2Control v) v.value = Vector2.zero;
-            }
-        }
     }
 
     /// <summary>The mouse: the pointer with its buttons and wheel.</summary>
