@@ -163,8 +163,6 @@ namespace UnityEngine
 
         public int sortingOrder { get; set; }
 
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
-
         /// <summary>Copies this renderer's overrides into the given block.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {

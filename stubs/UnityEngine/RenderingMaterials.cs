@@ -69,14 +69,12 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        // The render pipeline's shaders name their main colour and texture differently from the built-in ones.
+        // The render pipeline's shaders name their main colour differently from the built-in ones.
         bool PipelineShader => shader != null && shader.name.StartsWith("Universal Render Pipeline/", StringComparison.Ordinal)
                                               && shader.name.IndexOf("/2D/", StringComparison.Ordinal) < 0;
         string MainColorName => PipelineShader ? "_BaseColor" : "_Color";
-        string MainTextureName => PipelineShader ? "_BaseMap" : "_MainTex";
 
         public Color color { get => GetColor(MainColorName); set => SetColor(MainColorName, value); }
-        public Texture mainTexture { get => GetTexture(MainTextureName); set => SetTexture(MainTextureName, value); }
 
         /// <summary>The queue it draws in; -1 (the default) means the shader's.</summary>
         public int renderQueue
@@ -93,9 +91,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID) || IsMainColor(nameID);
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -106,13 +101,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out var v) ? v as Texture : null;
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -134,23 +122,11 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.clear;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out var v) ? v as Texture : null;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
