@@ -52,9 +52,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
 
         /// <summary>Plays a clip over whatever is playing; nothing is heard here.</summary>
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);

@@ -336,19 +336,6 @@ namespace UnityEngine
         public static string GetNameOfFocusedControl() =>
             GUIUtility.keyboardControl != 0 && GUIState.names.TryGetValue(GUIUtility.keyboardControl, out var n) ? n : "";
 
-        /// <summary>Gives the keyboard to the control of that name (when it is next drawn, if it has not been yet).</summary>
-        public static void FocusControl(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                GUIUtility.keyboardControl = 0;
-                return;
-            }
-            var id = GUIState.IdOfName(name);
-            if (id != 0) GUIUtility.keyboardControl = id;
-            else GUIState.pendingFocusName = name;
-        }
-
         // ---- windows and groups ----
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, new GUIContent(text), skin.window);
@@ -446,9 +433,6 @@ namespace UnityEngine
 
         /// <summary>Lets a press anywhere on the window drag it.</summary>
         public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
-
-        public static void FocusWindow(int windowID) { }
-        public static void BringWindowToFront(int windowID) { }
 
         /// <summary>A group: what is drawn inside is in the group's coordinates and clipped to it.</summary>
         public static void BeginGroup(Rect position) => GUIState.PushClip(position.position, position, GUIState.WindowId);
@@ -634,7 +618,6 @@ namespace UnityEngine
         public static void BeginVertical(params GUILayoutOption[] options) => BeginGroup(true, null, options);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => BeginGroup(true, style, options);
         public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => BeginGroup(true, style, options);
-        public static void EndVertical() => EndGroup();
 
         static void BeginGroup(bool vertical, GUIStyle style, GUILayoutOption[] options)
         {

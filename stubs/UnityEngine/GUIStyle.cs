@@ -138,8 +138,6 @@ namespace UnityEngine
         /// <summary>The height of one line of text in this style.</summary>
         public float lineHeight => GUIText.LineHeight(this);
 
-        public bool isHeightDependantOnWidth => wordWrap && fixedHeight == 0f;
-
         /// <summary>A style that draws nothing and has no padding.</summary>
         public static GUIStyle none => new GUIStyle { name = "none", stretchWidth = false };
 
@@ -164,12 +162,6 @@ namespace UnityEngine
             var text = GUIText.Visible(content?.text ?? "", richText);
             var lines = wordWrap ? GUIText.WrappedLineCount(text, width - padding.horizontal, GUIText.CharWidth(this)) : GUIText.Lines(text).Length;
             return Mathf.Ceil(lines * lineHeight + padding.vertical);
-        }
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Mathf.Min(maxWidth, GUIText.CharWidth(this) * 4 + padding.horizontal) : maxWidth;
         }
 
         /// <summary>A style of the current skin by name, as the engine allows a string where a style is asked.</summary>

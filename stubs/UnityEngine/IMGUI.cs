@@ -21,9 +21,6 @@ namespace UnityEngine
     /// <summary>Whether a control can take the keyboard (text fields) or not (buttons).</summary>
     public enum FocusType { Keyboard = 1, Passive = 2 }
 
-    /// <summary>Thrown to leave the current OnGUI pass at once; the engine swallows it.</summary>
-    public sealed class ExitGUIException : Exception { }
-
     /// <summary>The event an OnGUI pass is handling: input, Layout or Repaint.</summary>
     public sealed class Event
     {
@@ -70,13 +67,6 @@ namespace UnityEngine
         public bool alt { get => Has(EventModifiers.Alt); set => SetModifier(EventModifiers.Alt, value); }
         public bool command { get => Has(EventModifiers.Command); set => SetModifier(EventModifiers.Command, value); }
         public bool capsLock { get => Has(EventModifiers.CapsLock); set => SetModifier(EventModifiers.CapsLock, value); }
-        public bool numeric { get => Has(EventModifiers.Numeric); set => SetModifier(EventModifiers.Numeric, value); }
-        public bool functionKey => keyCode >= KeyCode.F1 && keyCode <= KeyCode.F12 || keyCode >= KeyCode.UpArrow && keyCode <= KeyCode.PageDown;
-
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove
-                               || type == EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
 
         bool Has(EventModifiers m) => (modifiers & m) != 0;
         void SetModifier(EventModifiers m, bool on) => modifiers = on ? modifiers | m : modifiers & ~m;
@@ -99,20 +89,6 @@ namespace UnityEngine
                 && (t == EventType.MouseDown || t == EventType.MouseUp || t == EventType.MouseDrag))
                 return EventType.Ignore;
             return t;
-        }
-
-        /// <summary>A key event from a name such as "return", "a" or "^s" (ctrl), "#a" (shift), "%a" (command), "&amp;a" (alt).</summary>
-        public static Event KeyboardEvent(string key)
-        {
-            var e = new Event { type = EventType.KeyDown };
-            var i = 0;
-            for (; i < key.Length - 1 && "^#%&".IndexOf(key[i]) >= 0; i++)
-                e.modifiers |= key[i] == '^' ? EventModifiers.Control : key[i] == '#' ? EventModifiers.Shift
-                    : key[i] == '%' ? EventModifiers.Command : EventModifiers.Alt;
-            var name = key.Substring(i);
-            if (Enum.TryParse(name, true, out KeyCode code)) e.keyCode = code;
-            else if (name.Length == 1) { e.character = name[0]; Enum.TryParse(name.ToUpperInvariant(), out code); e.keyCode = code; }
-            return e;
         }
 
         public override string ToString() => $"Event:{type}";
@@ -150,18 +126,6 @@ namespace UnityEngine
                 GUIState.stateObjects[key] = o = Activator.CreateInstance(t);
             return o;
         }
-
-        public static object QueryStateObject(Type t, int controlID) =>
-            GUIState.stateObjects.TryGetValue((t, controlID), out var o) ? o : null;
-
-        /// <summary>Leaves the OnGUI pass at once.</summary>
-        public static void ExitGUI() => throw new ExitGUIException();
-
-        /// <summary>From the current window's or scroll view's coordinates to screen GUI coordinates.</summary>
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint + GUIState.Offset;
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint - GUIState.Offset;
-        public static Rect GUIToScreenRect(Rect guiRect) => GUIState.ToScreen(guiRect);
-        public static Rect ScreenToGUIRect(Rect screenRect) => new Rect(screenRect.position - GUIState.Offset, screenRect.size);
     }
 
     /// <summary>
@@ -187,7 +151,6 @@ namespace UnityEngine
         public int controlID { get; set; }
         public bool multiline { get; set; }
         public Rect position { get; set; }
-        public Vector2 scrollOffset { get; set; }
 
         public bool hasSelection => cursorIndex != selectIndex;
 
@@ -214,8 +177,6 @@ namespace UnityEngine
             selectIndex = 0;
             cursorIndex = editorText.Length;
         }
-
-        public void SelectNone() => selectIndex = cursorIndex;
 
         public void MoveTextStart() => cursorIndex = selectIndex = 0;
         public void MoveTextEnd() => cursorIndex = selectIndex = editorText.Length;
@@ -376,7 +337,6 @@ namespace UnityEngine
         internal static List<EngineScreen.Control> drawn;
 
         internal static string nextControlName;
-        internal static string pendingFocusName;
         internal static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         internal static readonly Dictionary<(Type, int), object> stateObjects = new Dictionary<(Type, int), object>();
         internal static readonly List<Clip> clips = new List<Clip>();
@@ -412,7 +372,6 @@ namespace UnityEngine
             stateObjects.Clear();
             names.Clear();
             scripts.Clear();
-            pendingFocusName = null;
             nextControlName = null;
             EngineScreen.Publish(new List<EngineScreen.Control>());
         }
@@ -431,11 +390,6 @@ namespace UnityEngine
                 nextControlName = null;
                 id = baseId | 0x80000 | (int)(Fnv(name) & 0x7FFFF);
                 names[id] = name;
-                if (pendingFocusName == name)
-                {
-                    GUIUtility.keyboardControl = id;
-                    pendingFocusName = null;
-                }
             }
             else
                 id = baseId | ((int)kind << 14) | (counters[(int)kind]++ & 0x3FFF);
@@ -448,8 +402,6 @@ namespace UnityEngine
             foreach (var c in s) h = (h ^ c) * 16777619u;
             return h;
         }
-
-        internal static int IdOfName(string name) => names.FirstOrDefault(kv => kv.Value == name && (kv.Key >> 20) == (current?.seq ?? -1)).Key;
 
         /// <summary>One OnGUI call of one script, for one event.</summary>
         internal static void RunPass(MonoBehaviour script, Event e, MethodInfo onGui)
@@ -476,7 +428,6 @@ namespace UnityEngine
             }
             groups.Add(current.cache.root);
             try { onGui.Invoke(script, null); }
-            catch (TargetInvocationException ex) when (ex.InnerException is ExitGUIException) { }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             finally
             {

@@ -55,7 +55,6 @@ namespace UnityEngine
     {
         public static int width => EngineScreen.Width;
         public static int height => EngineScreen.Height;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
 
         public static void SetResolution(int width, int height, bool fullscreen)
@@ -158,9 +157,6 @@ namespace UnityEngine
 
         /// <summary>Turns the wheel: dy pixels of scrolling, positive towards the end of a scroll view.</summary>
         public static void Scroll(float dy) => InputState.Queue(0, InputState.Raw.Wheel(dy));
-
-        /// <summary>The pointer in GUI pixels from the top-left corner.</summary>
-        public static Vector2 PointerPosition => InputState.PointerGui;
     }
 
     /// <summary>The input state the engine loop drives: BeginFrame applies what EngineInput queued.</summary>

@@ -91,8 +91,6 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputActionMap> maps = new List<InputActionMap>();
 
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
-
         public bool enabled => maps.Count > 0 && maps.All(m => m.enabled);
 
         /// <summary>Reads an asset in the input system's JSON format: "maps", each with "actions" and "bindings".</summary>
@@ -213,7 +211,6 @@ namespace UnityEngine.InputSystem
 
         bool pressed;
         int pressedFrame = -1;
-        int releasedFrame = -1;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null,
             string interactions = null, string processors = null, string expectedControlType = null)
@@ -232,7 +229,6 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
         /// <summary>The binding paths, composite parts included.</summary>
         public IEnumerable<string> bindings => bindingPaths.Concat(composites.SelectMany(c => c.parts.Select(p => p.path)));
-        public bool triggered => WasPerformedThisFrame();
 
         public void Enable() => enabled = true;
 
@@ -253,7 +249,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => enabled && pressed;
         public bool WasPressedThisFrame() => enabled && pressedFrame == InputState.Frame;
-        public bool WasReleasedThisFrame() => enabled && releasedFrame == InputState.Frame;
         /// <summary>For the stand-in, an action performs when it is pressed (actuated past half way).</summary>
         public bool WasPerformedThisFrame() => WasPressedThisFrame();
 
@@ -269,8 +264,6 @@ namespace UnityEngine.InputSystem
             else throw new InvalidOperationException($"Cannot read a value of type {typeof(T).Name} from action '{name}'");
             return (T)value;
         }
-
-        public object ReadValueAsObject() => expectedControlType == "Vector2" ? (object)ReadVector2() : ReadFloat();
 
         Vector2 ReadVector2()
         {
@@ -322,7 +315,6 @@ namespace UnityEngine.InputSystem
             var was = pressed;
             pressed = Magnitude() >= 0.5f;
             if (!was && (pressed || AnyButtonPressedThisFrame())) pressedFrame = InputState.Frame;
-            if ((was && !pressed) || (!was && !pressed && pressedFrame == InputState.Frame)) releasedFrame = InputState.Frame;
         }
 
         internal static void UpdateAll()
@@ -339,7 +331,7 @@ namespace UnityEngine.InputSystem
         {
             lock (all)
                 foreach (var w in all)
-                    if (w.TryGetTarget(out var a)) { a.pressed = false; a.pressedFrame = a.releasedFrame = -1; }
+                    if (w.TryGetTarget(out var a)) { a.pressed = false; a.pressedFrame = -1; }
         }
 
         public override string ToString() => actionMap != null ? actionMap.name + "/" + name : name;

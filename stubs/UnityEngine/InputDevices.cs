@@ -28,19 +28,17 @@ namespace UnityEngine.InputSystem.Controls
         public override string ToString() => path;
     }
 
-    /// <summary>A button: pressed or not, with the frames of its last press and release.</summary>
+    /// <summary>A button: pressed or not, with the frame of its last press.</summary>
     public class ButtonControl : InputControl
     {
         bool down;
         int pressedFrame = -1;
-        int releasedFrame = -1;
 
         internal ButtonControl(InputDevice device, string name) : base(device, name) { }
 
         public bool isPressed => down;
         /// <summary>True in the frame the button went down, even when it also came up in that frame.</summary>
         public bool wasPressedThisFrame => pressedFrame == InputState.Frame;
-        public bool wasReleasedThisFrame => releasedFrame == InputState.Frame;
         public float ReadValue() => down ? 1f : 0f;
         internal override float Magnitude => down ? 1f : 0f;
 
@@ -49,13 +47,12 @@ namespace UnityEngine.InputSystem.Controls
             if (value == down) return;
             down = value;
             if (value) pressedFrame = InputState.Frame;
-            else releasedFrame = InputState.Frame;
         }
 
         internal void Clear()
         {
             down = false;
-            pressedFrame = releasedFrame = -1;
+            pressedFrame = -1;
         }
     }
 
@@ -246,55 +243,10 @@ namespace UnityEngine.InputSystem
         public ButtonControl altKey { get; }
         public ButtonControl anyKey { get; }
         public KeyControl spaceKey => keys[(int)Key.Space];
-        public KeyControl enterKey => keys[(int)Key.Enter];
-        public KeyControl tabKey => keys[(int)Key.Tab];
         public KeyControl backquoteKey => keys[(int)Key.Backquote];
-        public KeyControl quoteKey => keys[(int)Key.Quote];
-        public KeyControl semicolonKey => keys[(int)Key.Semicolon];
-        public KeyControl commaKey => keys[(int)Key.Comma];
-        public KeyControl periodKey => keys[(int)Key.Period];
-        public KeyControl slashKey => keys[(int)Key.Slash];
-        public KeyControl backslashKey => keys[(int)Key.Backslash];
-        public KeyControl leftBracketKey => keys[(int)Key.LeftBracket];
-        public KeyControl rightBracketKey => keys[(int)Key.RightBracket];
-        public KeyControl minusKey => keys[(int)Key.Minus];
-        public KeyControl equalsKey => keys[(int)Key.Equals];
-        public KeyControl aKey => keys[(int)Key.A];
-        public KeyControl bKey => keys[(int)Key.B];
-        public KeyControl cKey => keys[(int)Key.C];
-        public KeyControl dKey => keys[(int)Key.D];
-        public KeyControl eKey => keys[(int)Key.E];
-        public KeyControl fKey => keys[(int)Key.F];
-        public KeyControl gKey => keys[(int)Key.G];
-        public KeyControl hKey => keys[(int)Key.H];
-        public KeyControl iKey => keys[(int)Key.I];
-        public KeyControl jKey => keys[(int)Key.J];
-        public KeyControl kKey => keys[(int)Key.K];
-        public KeyControl lKey => keys[(int)Key.L];
-        public KeyControl mKey => keys[(int)Key.M];
-        public KeyControl nKey => keys[(int)Key.N];
-        public KeyControl oKey => keys[(int)Key.O];
-        public KeyControl pKey => keys[(int)Key.P];
-        public KeyControl qKey => keys[(int)Key.Q];
-        public KeyControl rKey => keys[(int)Key.R];
         public KeyControl sKey => keys[(int)Key.S];
         public KeyControl tKey => keys[(int)Key.T];
-        public KeyControl uKey => keys[(int)Key.U];
-        public KeyControl vKey => keys[(int)Key.V];
         public KeyControl wKey => keys[(int)Key.W];
-        public KeyControl xKey => keys[(int)Key.X];
-        public KeyControl yKey => keys[(int)Key.Y];
-        public KeyControl zKey => keys[(int)Key.Z];
-        public KeyControl digit1Key => keys[(int)Key.Digit1];
-        public KeyControl digit2Key => keys[(int)Key.Digit2];
-        public KeyControl digit3Key => keys[(int)Key.Digit3];
-        public KeyControl digit4Key => keys[(int)Key.Digit4];
-        public KeyControl digit5Key => keys[(int)Key.Digit5];
-        public KeyControl digit6Key => keys[(int)Key.Digit6];
-        public KeyControl digit7Key => keys[(int)Key.Digit7];
-        public KeyControl digit8Key => keys[(int)Key.Digit8];
-        public KeyControl digit9Key => keys[(int)Key.Digit9];
-        public KeyControl digit0Key => keys[(int)Key.Digit0];
         public KeyControl leftShiftKey => keys[(int)Key.LeftShift];
         public KeyControl rightShiftKey => keys[(int)Key.RightShift];
         public KeyControl leftAltKey => keys[(int)Key.LeftAlt];
@@ -304,37 +256,10 @@ namespace UnityEngine.InputSystem
         public KeyControl leftMetaKey => keys[(int)Key.LeftMeta];
         public KeyControl rightMetaKey => keys[(int)Key.RightMeta];
         public KeyControl escapeKey => keys[(int)Key.Escape];
-        public KeyControl leftArrowKey => keys[(int)Key.LeftArrow];
-        public KeyControl rightArrowKey => keys[(int)Key.RightArrow];
         public KeyControl upArrowKey => keys[(int)Key.UpArrow];
         public KeyControl downArrowKey => keys[(int)Key.DownArrow];
-        public KeyControl backspaceKey => keys[(int)Key.Backspace];
-        public KeyControl pageDownKey => keys[(int)Key.PageDown];
-        public KeyControl pageUpKey => keys[(int)Key.PageUp];
-        public KeyControl homeKey => keys[(int)Key.Home];
-        public KeyControl endKey => keys[(int)Key.End];
-        public KeyControl insertKey => keys[(int)Key.Insert];
-        public KeyControl deleteKey => keys[(int)Key.Delete];
         public KeyControl capsLockKey => keys[(int)Key.CapsLock];
-        public KeyControl numpadEnterKey => keys[(int)Key.NumpadEnter];
-        public KeyControl f1Key => keys[(int)Key.F1];
         public KeyControl f2Key => keys[(int)Key.F2];
-        public KeyControl f3Key => keys[(int)Key.F3];
-        public KeyControl f4Key => keys[(int)Key.F4];
-        public KeyControl f5Key => keys[(int)Key.F5];
-        public KeyControl f6Key => keys[(int)Key.F6];
-        public KeyControl f7Key => keys[(int)Key.F7];
-        public KeyControl f8Key => keys[(int)Key.F8];
-        public KeyControl f9Key => keys[(int)Key.F9];
-        public KeyControl f10Key => keys[(int)Key.F10];
-        public KeyControl f11Key => keys[(int)Key.F11];
-        public KeyControl f12Key => keys[(int)Key.F12];
-        public KeyControl leftCommandKey => keys[(int)Key.LeftMeta];
-        public KeyControl rightCommandKey => keys[(int)Key.RightMeta];
-        public KeyControl leftAppleKey => keys[(int)Key.LeftMeta];
-        public KeyControl rightAppleKey => keys[(int)Key.RightMeta];
-        public KeyControl leftWindowsKey => keys[(int)Key.LeftMeta];
-        public KeyControl rightWindowsKey => keys[(int)Key.RightMeta];
 
         /// <summary>Whether a Command (Meta) key is down.</summary>
         internal bool CommandHeld => leftMetaKey.isPressed || rightMetaKey.isPressed;

@@ -28,7 +28,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
@@ -181,22 +180,10 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    /// <summary>A shape's data; only its bounds and plain arrays are kept.</summary>
+    /// <summary>A shape's data; only its bounds are kept.</summary>
     public class Mesh : Object
     {
         public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
-
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-
-        public void RecalculateNormals() { }
     }
 
     public class MeshFilter : Component
@@ -210,8 +197,6 @@ namespace UnityEngine
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
 
         internal override Bounds localBounds
         {
@@ -227,7 +212,6 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
 
         /// <summary>Removes the points laid so far; nothing is kept here, so there is nothing to remove.</summary>
         public void Clear() { }
@@ -239,7 +223,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
     }
 }
@@ -256,8 +239,6 @@ namespace UnityEngine.Rendering
         public class StandardRequest
         {
             public RenderTexture destination;
-            public int mipLevel;
-            public int slice;
         }
 
         public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => false;

@@ -19,8 +19,6 @@ namespace UnityEngine
             name.IndexOf("Transparent", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Sprite", StringComparison.OrdinalIgnoreCase) >= 0
                 ? 3000 : 2000;
 
-        public bool isSupported => true;
-
         /// <summary>The shader of that name; null only for an empty name.</summary>
         public static Shader Find(string name)
         {
@@ -81,12 +79,6 @@ namespace UnityEngine
         {
             get => queue >= 0 ? queue : shader?.renderQueue ?? 2000;
             set => queue = value;
-        }
-
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set { keywords.Clear(); if (value != null) keywords.UnionWith(value); }
         }
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);

@@ -88,8 +88,6 @@ namespace UnityEngine
             pixels[y * texWidth + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -206,7 +204,6 @@ namespace UnityEngine
         internal void Fill(Color32 color) => Array.Fill(Pixels, color);
 
         public bool Create() { _ = Pixels; return true; }
-        public bool IsCreated() => buffer != null;
         public void Release() => buffer = null;
 
         /// <summary>A render texture for a short use; give it back with ReleaseTemporary.</summary>
@@ -269,7 +266,6 @@ namespace UnityEngine
 
         public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; private set; }
-        public bool dynamic => true;
 
         /// <summary>A few plain names, as a machine with the common free fonts would list them.</summary>
         public static string[] GetOSInstalledFontNames() =>
