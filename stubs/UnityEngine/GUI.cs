@@ -496,10 +496,10 @@ namespace UnityEngine
                 return new Rect(0f, 0f, size.x, size.y);
             }
             var entry = group.Next<LayoutEntry>(x => !(x is LayoutGroup) && !(x is LayoutScroll));
-            if (entry != null) return GUILayoutUtility.Last = entry.rect;
+            if (entry != null) return entry.rect;
             var probe = new LayoutEntry(style, content, size, options);
             probe.CalcWidth();
-            return GUILayoutUtility.Last = group.Fallback(new Vector2(probe.natW, probe.fixedH >= 0f ? probe.fixedH : size.y), probe.StretchW);
+            return group.Fallback(new Vector2(probe.natW, probe.fixedH >= 0f ? probe.fixedH : size.y), probe.StretchW);
         }
 
         internal static Rect ControlRect(GUIContent content, GUIStyle style, GUILayoutOption[] options) =>
@@ -638,7 +638,6 @@ namespace UnityEngine
                 }
             }
             GUIState.groups.Add(group);
-            GUILayoutUtility.Last = group.rect;
         }
 
         static void EndGroup()
@@ -694,7 +693,6 @@ namespace UnityEngine
             }
             GUIState.PushClip(view.position - scrollPosition, view, GUIState.WindowId);
             GUIState.groups.Add(scroll.body);
-            GUILayoutUtility.Last = scroll.rect;
             return scrollPosition;
         }
 
@@ -769,11 +767,6 @@ namespace UnityEngine
     /// <summary>The rects GUILayout hands out.</summary>
     public static class GUILayoutUtility
     {
-        internal static Rect Last;
-
-        /// <summary>The rect of the last GUILayout control or group.</summary>
-        public static Rect GetLastRect() => Last;
-
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) =>
             GUILayout.ControlRect(null, GUIStyle.none, new Vector2(width, height), options);
 

@@ -34,14 +34,6 @@ namespace UnityEngine
         /// <summary>The window's height in pixels (720, or the ASHGRID_SCREEN setting).</summary>
         public static int Height { get; private set; }
 
-        /// <summary>Changes the window's size, as a setting or a test may.</summary>
-        public static void SetSize(int width, int height)
-        {
-            if (width <= 0 || height <= 0) throw new ArgumentException($"screen size must be positive, got {width}x{height}");
-            Width = width;
-            Height = height;
-        }
-
         /// <summary>The frame whose drawing Controls describes.</summary>
         public static int Frame { get; private set; }
 

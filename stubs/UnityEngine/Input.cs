@@ -55,13 +55,6 @@ namespace UnityEngine
     {
         public static int width => EngineScreen.Width;
         public static int height => EngineScreen.Height;
-        public static bool fullScreen { get; set; }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            EngineScreen.SetSize(width, height);
-            fullScreen = fullscreen;
-        }
     }
 
     /// <summary>

@@ -249,8 +249,6 @@ namespace UnityEngine.InputSystem
 
         public bool IsPressed() => enabled && pressed;
         public bool WasPressedThisFrame() => enabled && pressedFrame == InputState.Frame;
-        /// <summary>For the stand-in, an action performs when it is pressed (actuated past half way).</summary>
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
 
         /// <summary>The value as T: Vector2 for vector actions, float for buttons (1 while pressed).</summary>
         public T ReadValue<T>() where T : struct
