@@ -94,6 +94,13 @@ namespace Ashgrid.Tests
             Assert.Equal(2, Ticks());
             Assert.False(TestWorld.Said("never"));
             TestWorld.NoErrors();
+
+            // Off with an immediate start, in a scene with no LLM runner, starts nothing.
+            UnityEngine.Object.Destroy(TestWorld.Find<LlmAgentRunner>());
+            EngineLoop.Frame();
+            var bare = new GameObject("Autopilot").AddComponent<AgentAutopilot>();
+            bare.SetMode(AgentAutopilot.Mode.Off, start: true);
+            Assert.Equal("off", bare.Status);
         }
 
         [Fact]
@@ -352,6 +359,10 @@ namespace Ashgrid.Tests
             WorldEntity.TryGet("crate", out var crate);
             WorldEntity.TryGet("lamp-1", out var lamp);
             EngineLoop.RunFor(1f);
+            // A second body that can be taken over: one T press still takes one of them.
+            new GameObject("Second agent").AddComponent<Platform.Observer.CreatorTakeover>();
+            // The crate also offers a use that is refused: E still picks it up.
+            crate.gameObject.AddComponent<LockedLid>();
 
             EngineInput.Press("t");
             EngineLoop.RunFor(3f);
@@ -421,6 +432,14 @@ namespace Ashgrid.Tests
             Assert.True(eyes.position.y > agent.Motor.Head.position.y + 0.5f, "the observer view rises behind the body");
             TestWorld.RunUntil(() => lua.IsActive, 2f, "the autopilot to resume");
             TestWorld.NoErrors();
+        }
+
+        /// <summary>A use that is always refused.</summary>
+        class LockedLid : MonoBehaviour, IInteractable
+        {
+            public string Prompt => "Open";
+            public bool CanInteract(Interactor interactor) => false;
+            public void Interact(Interactor interactor) { }
         }
 
         // ---- job 14: speech --------------------------------------------------------------------

@@ -137,6 +137,28 @@ end)
         }
 
         [Fact]
+        public void ASwingAtAPitchThatNeverReachesThePlateEndsAsAStrike()
+        {
+            TestWorld.Start(autopilotOff: true);
+            TestWorld.Call("write_play_script", new { program = Derby, lua = @"
+on('enter', function() game.start{level = 1} end)
+on('pitch_release', function(e) game.swing{at = e.time + 0.3} end)
+on('result', function(e) log('result', e.outcome) game.quit() end)
+" });
+            var output = Output();
+            var move = TestWorld.Begin("move_to", new { entity = DerbyDoor });
+            TestWorld.RunUntil(() => ProgramHost.ActiveGame != null, 30f, "the agent to walk in");
+            // A pitch settings asset whose path ends (at the mitt) before the contact plane.
+            const System.Reflection.BindingFlags Field = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var pitch = typeof(PixelBaseballDerby.Core.GameController).GetField("_pitchSettings", Field)
+                .GetValue(TestWorld.Find<PixelBaseballDerby.Core.GameController>());
+            pitch.GetType().GetField("_endPlaneZ", Field).SetValue(pitch, 2f);
+            TestWorld.RunUntil(() => move.IsCompleted, 30f, "the swing to be resolved");
+            Assert.Contains("result\tstrike", output);
+            TestWorld.NoErrors();
+        }
+
+        [Fact]
         public void APlaceholderIsNoProgramAndAFaultyHandlerIsCutOffWhileThePlayGoesOn()
         {
             var dir = TestWorld.Start(autopilotOff: true);
@@ -148,7 +170,7 @@ end)
             TestWorld.Call("write_play_script", new { program = Derby, lua = @"
 remember('stale', true)
 forget_all()
-remember('kept', 1)
+remember('kept', {runs = {1, 2}})
 on('enter', function() game.start{level = 1} end)
 on('pitch_windup', function() while true do end end)
 on('pitch_release', function(e) game.swing{at = e.time} end)
@@ -162,6 +184,7 @@ on('result', function(e) game.quit() error('boom') end)
             Assert.Contains(output, l => l.StartsWith("✖ on('result'):") && l.Contains("boom"));
             var memory = JObject.Parse(File.ReadAllText(Path.Combine(dir, "play_" + Derby + "_memory.json")));
             Assert.Equal(new[] { "kept" }, memory.Properties().Select(p => p.Name));
+            Assert.Equal(new[] { 1, 2 }, memory["kept"]["runs"].Values<int>());
             TestWorld.NoErrors();
         }
 

@@ -64,7 +64,7 @@ namespace Ashgrid.Tests
             Assert.Equal("Turn off", Prompt("lamp-2"));
             Assert.True(TestWorld.Said("I'll get Lamp 1.") && TestWorld.Said("Lights out!"));
             EngineLoop.Frame();
-            Assert.True(Drawn("interact:\ttrue\tused Lamp 1 (turn off)") && Drawn("✔ Finished"), EngineScreen.Describe());
+            Assert.True(Drawn("interact:\ttrue\tused Lamp 1 (turn off)") && Drawn("✔ Done: turned off a lamp"), EngineScreen.Describe());
 
             Click("Help");
             Assert.True(Drawn("ACTIONS (wait until done, return ok, message)"));

@@ -23,6 +23,12 @@ namespace Ashgrid.Tests
             Object.Destroy(b.gameObject);
             EngineLoop.Frame();
             Assert.False(WorldEntity.TryGet("stone-table-2", out _));
+
+            // Configured after it was enabled, as the builder may: found under the chosen id alone.
+            var c = new GameObject("Spare Barrel").AddComponent<WorldEntity>();
+            c.Configure("water-barrel", "Water barrel", "A barrel.", "prop");
+            Assert.True(WorldEntity.TryGet("water-barrel", out found) && found == c);
+            Assert.False(WorldEntity.TryGet("spare-barrel", out _));
         }
 
         [Fact]

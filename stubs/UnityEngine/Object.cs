@@ -49,6 +49,9 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() => destroyed = true;
 
+        /// <summary>Keeps an object across scene loads; this stand-in has one scene, so nothing is unloaded.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
+
         public static T FindAnyObjectByType<T>() where T : Object =>
             EngineLoop.LiveObjects.OfType<T>().FirstOrDefault(o => !(o is Component c) || c.gameObject.activeInHierarchy);
     }

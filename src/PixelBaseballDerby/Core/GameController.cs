@@ -407,10 +407,10 @@ namespace PixelBaseballDerby.Core
             float crossTime = _releaseTime + _crossing.Time;
             bool pitchEnded = t >= _pitchPath.Duration;
 
-            // A swing only resolves if the pitch actually crosses; if the path ends first the
-            // swing is resolved at pitch end rather than waiting for a crossing time that never
-            // comes.
-            if (_hasSwing && _crossing.Crossed && (now >= Mathf.Max(crossTime, _batSquareTime) || pitchEnded))
+            // A swing resolves once both the crossing and the bat have come; if the path ends
+            // first, or without crossing at all, the swing is resolved at pitch end rather than
+            // waiting for a crossing time that never comes.
+            if (_hasSwing && ((_crossing.Crossed && now >= Mathf.Max(crossTime, _batSquareTime)) || pitchEnded))
             {
                 // Resolve at whichever comes later: the ball crossing the plate, or the bat arriving.
                 ResolveSwing(crossTime);

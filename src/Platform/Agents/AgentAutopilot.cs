@@ -117,9 +117,10 @@ namespace Platform.Agents
             finishedReason = null;
             status = mode == Mode.Off ? "off" : "waiting";
             // With start false the next run waits the start delay; with true, Update would also
-            // start it this frame if the immediate start is skipped while paused.
+            // start it this frame if the immediate start is skipped while paused. Off has no brain
+            // to start.
             nextRunAt = start ? Time.time : Time.time + Config.startDelay;
-            if (start && !IsPaused) StartBrain();
+            if (start && !IsPaused && mode != Mode.Off) StartBrain();
         }
 
         public void Pause(string reason)

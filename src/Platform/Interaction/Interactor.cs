@@ -112,12 +112,12 @@ namespace Platform.Interaction
         public void UseFocused()
         {
             // The order is drop, then use, then pick up, so one key does all three without
-            // conflict.
+            // conflict; a use that is refused falls through to the pick up, as the prompt does.
             if (carried != null)
             {
                 Drop();
             }
-            else if (FocusedInteractable != null)
+            else if (FocusedInteractable != null && FocusedInteractable.CanInteract(this))
             {
                 TryInteract(FocusedInteractable, out _);
             }

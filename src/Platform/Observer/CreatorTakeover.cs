@@ -31,11 +31,20 @@ namespace Platform.Observer
         public static bool Allowed => Debug.isDebugBuild;
         public static bool IsActive { get; private set; }
 
+        /// <summary>
+        /// The agent whose body is taken while IsActive, and the frame whose T press was handled:
+        /// every agent carries this component, and one press flips control once.
+        /// </summary>
+        static CreatorTakeover holder;
+        static int toggledFrame = -1;
+
         // With domain reload skipped, IsActive would otherwise survive play-mode exits.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics()
         {
             IsActive = false;
+            holder = null;
+            toggledFrame = -1;
         }
 
         void Awake()
@@ -62,13 +71,17 @@ namespace Platform.Observer
             // flip control.
             if (!Allowed || ProgramHost.IsBusy || Platform.UI.UIFocus.CapturesInput) return;
             var kb = Keyboard.current;
-            if (kb != null && kb.tKey.wasPressedThisFrame) Toggle();
+            if (kb != null && kb.tKey.wasPressedThisFrame && toggledFrame != Time.frameCount)
+            {
+                toggledFrame = Time.frameCount;
+                Toggle();
+            }
         }
 
         /// <summary>Flip keyboard control of the agent's body.</summary>
         public void Toggle()
         {
-            if (IsActive) Release();
+            if (IsActive) holder.Release();
             else TakeOver();
         }
 
@@ -76,6 +89,7 @@ namespace Platform.Observer
         {
             if (!Allowed) return;
             IsActive = true;
+            holder = this;
             // The AI's current action is stopped before control passes over, so it cannot keep
             // driving the body under the keyboard.
             if (actions != null) actions.Stop("the creator took control");
@@ -104,9 +118,9 @@ namespace Platform.Observer
 
         void OnDisable()
         {
-            // Disabling the component while control is taken hands the body back, so IsActive
+            // Disabling the component while its body is taken hands the body back, so IsActive
             // never stays true with no owner.
-            if (IsActive) Release();
+            if (IsActive && holder == this) Release();
         }
     }
 }

@@ -17,7 +17,8 @@ namespace Platform.Programs
         private Texture2D bg;
 
         /// <summary>
-        /// Created once at runtime as its own root object, after the first scene has loaded.
+        /// Created once at runtime as its own root object, after the first scene has loaded, and
+        /// kept across later scene loads, since nothing creates it again.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Ensure()
@@ -25,6 +26,7 @@ namespace Platform.Programs
             if (instance == null)
             {
                 instance = new GameObject("Tutorial Overlay").AddComponent<TutorialOverlay>();
+                DontDestroyOnLoad(instance.gameObject);
             }
         }
 

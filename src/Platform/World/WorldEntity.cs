@@ -53,10 +53,14 @@ namespace Platform.World
         /// </summary>
         public void Configure(string newId, string newName, string newDescription, params string[] newTags)
         {
+            // An entity that is already registered moves to the new id.
+            bool registered = isActiveAndEnabled;
+            if (registered) OnDisable();
             id = newId;
             displayName = newName;
             description = newDescription;
             tags = newTags;
+            if (registered) OnEnable();
         }
 
         void OnEnable()

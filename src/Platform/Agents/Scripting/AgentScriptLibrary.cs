@@ -187,7 +187,7 @@ end
 
 if target == nil then
   say(""All the lamps are already off."")
-  return
+  done(""no lamp was on"")
 end
 
 say(""I'll get "" .. target.name .. ""."")
@@ -196,6 +196,7 @@ print(""move_to:"", ok, msg)
 ok, msg = interact(target.id)
 print(""interact:"", ok, msg)
 if ok then say(""Lights out!"") else say(""Hmm: "" .. msg) end
+done(""turned off a lamp"")   -- one-shot: without it the autopilot runs it again in 5 s
 ";
 
         /// Play Pixel Baseball Derby once with the saved play program, then stop.

@@ -79,28 +79,33 @@ namespace Platform.Agents.Scripting
             }
         }
 
-        /// <summary>A Lua table back to JSON, for scene edits. Nested values are read
-        /// one level deep: scene objects are flat maps of scalars and lists.</summary>
+        /// <summary>A Lua table back to JSON, for scene edits: scene objects are maps of
+        /// scalars and lists.</summary>
         internal static JObject ToJson(Table table)
         {
             var o = new JObject();
             if (table == null) return o;
             foreach (var pair in table.Pairs)
             {
-                // Keys that are not strings are skipped, so array-style Lua tables serialise as an
-                // empty object rather than a JSON array.
+                // Keys that are not strings are skipped, so an array-style Lua table given where an
+                // object is wanted serialises as an empty object; a field's list is an array.
                 if (pair.Key.Type != MoonSharp.Interpreter.DataType.String) continue;
-                o[pair.Key.String] = pair.Value.Type switch
-                {
-                    MoonSharp.Interpreter.DataType.Number => new JValue(pair.Value.Number),
-                    MoonSharp.Interpreter.DataType.Boolean => new JValue(pair.Value.Boolean),
-                    MoonSharp.Interpreter.DataType.String => new JValue(pair.Value.String),
-                    MoonSharp.Interpreter.DataType.Table => ToJson(pair.Value.Table),
-                    _ => JValue.CreateNull(),
-                };
+                o[pair.Key.String] = ToJsonValue(pair.Value);
             }
             return o;
         }
+
+        /// <summary>One Lua value as JSON; a list (a table with items from 1 up) becomes an array.</summary>
+        internal static JToken ToJsonValue(MoonSharp.Interpreter.DynValue value) => value.Type switch
+        {
+            MoonSharp.Interpreter.DataType.Number => new JValue(value.Number),
+            MoonSharp.Interpreter.DataType.Boolean => new JValue(value.Boolean),
+            MoonSharp.Interpreter.DataType.String => new JValue(value.String),
+            MoonSharp.Interpreter.DataType.Table => value.Table.Length > 0
+                ? new JArray(Enumerable.Range(1, value.Table.Length).Select(i => ToJsonValue(value.Table.Get(i))))
+                : ToJson(value.Table),
+            _ => JValue.CreateNull(),
+        };
 
         /// <summary>A tool-call outcome back to Lua: the reply's JSON, or errors,
         /// failed actions and unknown nouns as Lua nil plus a message.</summary>

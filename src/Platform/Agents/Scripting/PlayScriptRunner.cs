@@ -241,7 +241,7 @@ namespace Platform.Agents.Scripting
                 for (int i = 0; i < args.Count; i++)
                 {
                     var v = args[i];
-                    parts.Add(v.Type == DataType.Table ? LuaAgentRunner.ToJson(v.Table).ToString(Newtonsoft.Json.Formatting.None) : v.ToPrintString());
+                    parts.Add(v.Type == DataType.Table ? LuaAgentRunner.ToJsonValue(v).ToString(Newtonsoft.Json.Formatting.None) : v.ToPrintString());
                 }
                 Emit(string.Join("\t", parts), false);
                 return DynValue.Nil;
@@ -275,7 +275,7 @@ namespace Platform.Agents.Scripting
                 JToken t;
                 // Strings and other non-table, non-number, non-boolean values are stored as their
                 // print string, so functions come back from recall as text.
-                if (value.Type == DataType.Table) t = LuaAgentRunner.ToJson(value.Table);
+                if (value.Type == DataType.Table) t = LuaAgentRunner.ToJsonValue(value);
                 else if (value.Type == DataType.Number) t = new JValue(value.Number);
                 else if (value.Type == DataType.Boolean) t = new JValue(value.Boolean);
                 else if (value.Type == DataType.Nil) t = JValue.CreateNull();
