@@ -223,7 +223,7 @@ namespace StreetHockey
             cam.fieldOfView = fov;
 
             // The intro reveal cards fade in during the intro and out after it.
-            float wantAlpha = game.Current == HockeyGame.State.Intro && cardTitle != null ? 1f : 0f;
+            float wantAlpha = game.Current == HockeyGame.State.Intro && introPhase < 3 ? 1f : 0f;
             // At 4 per second a full fade in or out takes 0.25 s.
             cardAlpha = Mathf.MoveTowards(cardAlpha, wantAlpha, dt * 4f);
         }
@@ -280,10 +280,8 @@ namespace StreetHockey
                     pos = Vector3.Lerp(ReadyPosition() + new Vector3(0.6f, 0.4f, -0.8f), ReadyPosition(), u);
                     look = ReadyLook();
                     fovOut = 40f;
-                    // Clearing the card title here makes the card alpha fade to zero during the
-                    // final phase, before the countdown shows.
-                    cardTitle = null;
-                    cardLine = null;
+                    // The shooter's card stays drawn while its alpha fades to zero during the final
+                    // phase, before the countdown shows.
                     break;
             }
         }

@@ -534,9 +534,9 @@ namespace StreetHockey
 
         static float Gaussian()
         {
-            // Using 1 - value keeps u1 above zero so Log never gets 0. This is the Box-Muller
-            // transform and returns a standard normal value.
-            float u1 = 1f - Random.value;
+            // u1 is floored above zero because Random.value can be exactly 1, and Log(0) would give
+            // an infinite sample. This is the Box-Muller transform and returns a standard normal value.
+            float u1 = Mathf.Max(1e-6f, 1f - Random.value);
             float u2 = Random.value;
             return Mathf.Sqrt(-2f * Mathf.Log(u1)) * Mathf.Cos(2f * Mathf.PI * u2);
         }

@@ -130,8 +130,11 @@ namespace Platform.Programs
                 if (string.IsNullOrEmpty(programId) || !System.IO.Directory.Exists(ReportsDir))
                     return null;
                 // The pattern also matches any id that begins with this one followed by an
-                // underscore, such as "derby" matching "derby_night_…".
-                string[] files = System.IO.Directory.GetFiles(ReportsDir, programId + "_*.json");
+                // underscore, such as "derby" matching "derby_night_…"; only names of this id plus
+                // the 20-character "_yyyy-MM-dd_HH-mm-ss" stamp are kept.
+                string[] files = System.Array.FindAll(
+                    System.IO.Directory.GetFiles(ReportsDir, programId + "_*.json"),
+                    f => System.IO.Path.GetFileNameWithoutExtension(f).Length == programId.Length + 20);
                 if (files.Length == 0) return null;
                 // The files are named "<id>_yyyy-MM-dd_HH-mm-ss.json", so the last entry after an
                 // ordinal sort is the newest, for example "_2024-05-01_09-00-00" sorting before
@@ -449,9 +452,9 @@ namespace Platform.Programs
                     return;
                 }
             }
-            // An agent left locked here would never move again, so the lock is released whenever a
-            // game is still running.
-            if (running != null)
+            // An agent left locked here would never move again, so the lock is released whenever it
+            // is still held, by a running game or by a launch fade not yet finished.
+            if (agentPlaying)
             {
                 agentPlaying = false;
                 UnlockAgent("the world was torn down mid-game");

@@ -165,7 +165,7 @@ namespace Platform.Agents.Llm
             {
                 // "stop" is let through even when it is not in the enabled list (see CallTool), so
                 // stopping always reaches the engine.
-                CallTool("stop", new JObject());
+                _ = CallTool("stop", new JObject());
                 State = RunState.Stopped;
                 Log("info", "■ Stopped");
             }
@@ -277,23 +277,24 @@ namespace Platform.Agents.Llm
             return list;
         }
 
-        Task<ToolResult> CallTool(string name, JObject args)
+        async Task<ToolResult> CallTool(string name, JObject args)
         {
             if (name == "done")
             {
                 // A missing or blank reason becomes "done". DoneReason being non-null is what ends
                 // the loop after the current turn.
                 DoneReason = string.IsNullOrWhiteSpace((string)args["reason"]) ? "done" : ((string)args["reason"]).Trim();
-                return Task.FromResult(ToolResult.Text("Noted. The goal is finished; the autopilot will rest instead of starting it again."));
+                return ToolResult.Text("Noted. The goal is finished; the autopilot will rest instead of starting it again.");
             }
-            if (!allTools.TryGetValue(name, out var tool)) return Task.FromResult(ToolResult.Error($"Unknown tool '{name}'."));
+            if (!allTools.TryGetValue(name, out var tool)) return ToolResult.Error($"Unknown tool '{name}'.");
             // Checks the live Config, so the enabled list is read at call time, not from the specs
             // sent at Begin.
-            if (!Config.tools.Contains(name) && name != "stop") return Task.FromResult(ToolResult.Error($"Tool '{name}' is not enabled for this agent."));
+            if (!Config.tools.Contains(name) && name != "stop") return ToolResult.Error($"Tool '{name}' is not enabled for this agent.");
             // This is set after the enabled check, so a rejected call never reaches a handler.
             args["agent"] = agentId;      // always the controlled agent, whatever the model passed
-            try { return tool.Handler(args); }
-            catch (Exception ex) { return Task.FromResult(ToolResult.Error(ex.Message)); }
+            // Awaited inside the try, so a handler that fails after its first await is a tool error too.
+            try { return await tool.Handler(args); }
+            catch (Exception ex) { return ToolResult.Error(ex.Message); }
         }
 
         void Log(string kind, string text) => OnLog?.Invoke(new LogEntry { Kind = kind, Text = text });
