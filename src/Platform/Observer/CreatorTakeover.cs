@@ -29,11 +29,11 @@ namespace Platform.Observer
         /// cannot enable it in a release build.
         /// </summary>
         public static bool Allowed => Debug.isDebugBuild;
-        public static bool IsActive { get; private set; }
+        public static bool IsActive => holder != null;
 
         /// <summary>
-        /// The agent whose body is taken while IsActive, and the frame whose T press was handled:
-        /// every agent carries this component, and one press flips control once.
+        /// The agent whose body is taken, if any, and the frame whose T press was handled: every
+        /// agent carries this component, and one press flips control once.
         /// </summary>
         static CreatorTakeover holder;
         static int toggledFrame = -1;
@@ -42,7 +42,6 @@ namespace Platform.Observer
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics()
         {
-            IsActive = false;
             holder = null;
             toggledFrame = -1;
         }
@@ -88,7 +87,6 @@ namespace Platform.Observer
         void TakeOver()
         {
             if (!Allowed) return;
-            IsActive = true;
             holder = this;
             // The AI's current action is stopped before control passes over, so it cannot keep
             // driving the body under the keyboard.
@@ -100,7 +98,7 @@ namespace Platform.Observer
 
         void Release()
         {
-            IsActive = false;
+            holder = null;
             SetHuman(false);
             if (observer != null) observer.SetTakeover(false);
             if (autopilot != null) autopilot.Resume();
@@ -120,7 +118,7 @@ namespace Platform.Observer
         {
             // Disabling the component while its body is taken hands the body back, so IsActive
             // never stays true with no owner.
-            if (IsActive && holder == this) Release();
+            if (holder == this) Release();
         }
     }
 }
